@@ -1,0 +1,56 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using PromotionService.DataAccess;
+using PromotionService.Interfaces;
+
+namespace PromotionService.Extensions
+{
+	internal static class RequestExtensions
+	{
+		internal static async Task<Response<T>> GetResponseWithLinkCheckerAsync<T>(this Request<T> request, string address, string cacheKey, ICacher<T> cacher)
+		{
+			string rightAddress = GetRightLink(address);
+
+			return await request.GetResponseAsync(rightAddress, cacheKey, cacher).ConfigureAwait(false);
+		}
+
+		internal static async Task<Response<T>> GetResponseAsync<T>(this Request<T> request, string address, string cacheKey, ICacher<T> cacher)
+		{
+			var response = await request.ExecuteAsync(address).ConfigureAwait(false);
+			await cacher.ProcessResponse(response, cacheKey).ConfigureAwait(false);
+
+			return response;
+		}
+
+		internal static async Task<Response<T>> ExecuteWithLinkCheckerAsync<T>(this Request<T> request, string address)
+		{
+			var rightAddress = GetRightLink(address);
+
+			return await request.ExecuteAsync(rightAddress).ConfigureAwait(false);
+		}
+
+		private static string GetRightLink(string address)
+		{
+			var prefix = string.Empty;
+
+			switch (address)
+			{
+				case "v1/RegisterUserVote/":
+				case "v1/GetRateMessages/":
+				case "v1/GetSystemMessages/":
+				case "v1/GetUpdateMessages/":
+				case "v1/RegisterUserCache/":
+				case "v1/GetTeasers/":
+				case "v1/RegisterUserTeaserCache/":
+				case "v1/SaveTeaserActionExecuted":
+					prefix = "promote/";
+					break;
+				case "v1/GetListenInfo/":
+					prefix = "push/";
+					break;
+			}
+
+			return $"https://api.campaign-backend.example/{prefix}{address}";
+		}
+	}
+}

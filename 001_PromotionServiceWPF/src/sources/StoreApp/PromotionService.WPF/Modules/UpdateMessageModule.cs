@@ -1,0 +1,26 @@
+using PromotionService.Interfaces;
+using PromotionService.Models;
+
+namespace PromotionService.Modules
+{
+	internal class UpdateMessageModule : BaseMessageModule, IUpdateMessageModule
+	{
+		public UpdateMessageModule()
+		{
+			ApiAddress = "v1/GetUpdateMessages/";
+			CacheKey = "UpdateMessageCache";
+
+			UpdateAction = RedirectToStore;
+			MessageType = MessageType.UpdateMessage;
+		}
+
+		public async void RedirectToStore()
+		{
+			if (CommonToolkit.Core.DependencyInjection.Factory.CommonFactory.IsBindingExist(typeof(IUpdateProvider)))
+			{
+				var updateProvider = CommonToolkit.Core.DependencyInjection.Factory.CommonFactory.GetInstance<IUpdateProvider>();
+				await updateProvider.UpdateAsync().ConfigureAwait(false);
+			}
+		}
+	}
+}
