@@ -153,6 +153,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
                         if (mode == FileMode.Truncate)
                         {
                             stream.Seek(0);
+                            stream.Size = 0;
                         }
 
                         result = new RandomAccessSynchronizedStream(stream, locker);

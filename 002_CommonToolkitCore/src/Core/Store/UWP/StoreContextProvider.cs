@@ -12,7 +12,6 @@ namespace CommonToolkit.Core.Store.UWP
     using CommonToolkit.Core.DependencyInjection.Factory;
     using CommonToolkit.Core.Extensions;
     using CommonToolkit.Core.FileSystem;
-    using CommonToolkit.Core.Helpers;
     using Windows.ApplicationModel.Store;
     using Windows.Services.Store;
     using Windows.Storage;
