@@ -46,7 +46,7 @@ namespace PromotionService
             CommonFactory.Bind<IRateMessageModule, Modules.RateMessageModule>();
             CommonFactory.Bind<ISystemMessageModule, Modules.SystemMessageModule>();
             CommonFactory.Bind<ITeaserModule, Modules.TeaserModule>();
-            if (CommonFactory.GetInstance<IApplicationInfo>().PlatformType == PlatformType.Uwp)
+            if (CommonFactory.GetInstance<IApplicationInfo>().PlatformType == PlatformType.UWP)
             {
                 CommonFactory.Bind<IPromotionBackgroundTaskProvider, Providers.BackgroundTaskProvider>();
                 CommonFactory.Bind<IPushModule, Modules.PushModule>();

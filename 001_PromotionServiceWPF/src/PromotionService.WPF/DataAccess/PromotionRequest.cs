@@ -12,7 +12,7 @@ using Windows.System.Profile;
 using CommonToolkit.Core.AppInfo;
 using CommonToolkit.Core.DependencyInjection.Factory;
 
-using PromotionService.Distributor;
+using static PromotionService.Distributor;
 using PromotionService.Models.Local;
 using PromotionService.Providers;
 using PromotionService.DataAccess.HMAC;
@@ -103,7 +103,7 @@ namespace PromotionService.DataAccess
             string version = String.Empty;
             try
             {
-                Version ver = typeof(Distributor.Distributor).GetTypeInfo().Assembly.GetName().Version;
+                Version ver = typeof(Distributor).GetTypeInfo().Assembly.GetName().Version;
                 if (ver != null)
                 {
                     version = ver.ToString();

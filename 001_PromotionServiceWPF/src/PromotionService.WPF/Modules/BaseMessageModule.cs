@@ -55,7 +55,7 @@ namespace PromotionService.Modules
             var messagesResponse = await get.GetResponseWithLinkCheckerAsync(ApiAddress, CacheKey, new MessageCacher()).ConfigureAwait(false);
             if (messagesResponse?.Result != null)
             {
-                if (!messagesResponse.HasError && messagesResponse.ResultAccessMode == DataAccessMode.FromNetworkToCache)
+                if (!messagesResponse.HasError && messagesResponse.ResultAccessMode == DataAccessMode.Network)
                 {
                     //send new message version (which was loaded from server)
                     var request = new PromotionRequest<bool>
@@ -99,11 +99,11 @@ namespace PromotionService.Modules
                 bool isShowed = false;
                 switch (activeMessage.DelaySettings.Type)
                 {
-                    case DelayType.Time:
+                    case DelayType.Instant:
                         isShowed = true;
                         await ShowMessageWithDelayAsync(activeMessage, activeMessage.DelaySettings.Argument).ConfigureAwait(false);
                         break;
-                    case DelayType.Launch:
+                    case DelayType.AfterLaunchCount:
                         messageState.LaunchedCount++;
                         isShowed = await ShowMessageAfterLaunchCount(activeMessage, activeMessage.DelaySettings.Argument, messageState.LaunchedCount).ConfigureAwait(false);
                         break;
@@ -127,16 +127,16 @@ namespace PromotionService.Modules
         {
             switch (message.ShowSettings.Type)
             {
-                case ShowType.Instantly:
+                case ShowType.Instant:
                     await ShowInstantMessage(message).ConfigureAwait(false);
                     break;
-                case ShowType.ConcretePage:
+                case ShowType.OnConcretePage:
                     await ShowMessageOnConcretePage(message).ConfigureAwait(false);
                     break;
-                case ShowType.Delay:
+                case ShowType.WithDelay:
                     await ShowMessageWithDelayAsync(message, message.ShowSettings.Argument).ConfigureAwait(false);
                     break;
-                case ShowType.AppLaunch:
+                case ShowType.AfterLaunchCount:
                     if (message.CacheSettings.IsNeedCache)
                     {
                         var messageState = await MessageStateProvider.GetMessageStateAsync(message);
@@ -302,7 +302,7 @@ namespace PromotionService.Modules
                         messageState.IsNeedShowLater = true;
                         messageState.LaterDate = DateTime.UtcNow;
                         //also, we can launch a delay again
-                        if (message.DelaySettings.Type == DelayType.Time)
+                        if (message.DelaySettings.Type == DelayType.Instant)
                         {
                             await ShowMessageWithDelayAsync(message, message.DelaySettings.Argument).ConfigureAwait(false);
                         }

@@ -63,7 +63,7 @@ namespace PromotionService.Modules
             var teasers = await teasersRequest.GetResponseWithLinkCheckerAsync("v1/GetTeasers/", CacheKey, new TeaserCacher()).ConfigureAwait(false);
             if (teasers?.Result != null)
             {
-                if (!teasers.HasError && teasers.ResultAccessMode == DataAccessMode.Cache)
+                if (!teasers.HasError && teasers.ResultAccessMode == DataAccessMode.Network)
                 {
                     var confirmationRequest = new PromotionRequest<bool>
                     {
@@ -74,8 +74,8 @@ namespace PromotionService.Modules
                 }
 
                 var deletedTeasers = teasers.Result.DeletedTeasers.Select(t => t.Teaser);
-                var changedTeasers = teasers.Result.ActiveTeasers.Where(t => t.Teaser.Condition == Condition.Changed).Select(t => t.Teaser);
-                var createdAndModifiedTeasers = teasers.Result.ActiveTeasers.Where(t => (t.Teaser.Condition == Condition.Created || t.Teaser.Condition == Condition.Changed) && t.Teaser.CacheSettings.IsNeedCache);
+                var changedTeasers = teasers.Result.ActiveTeasers.Where(t => t.Teaser.Condition == Condition.Updated).Select(t => t.Teaser);
+                var createdAndModifiedTeasers = teasers.Result.ActiveTeasers.Where(t => (t.Teaser.Condition == Condition.Added || t.Teaser.Condition == Condition.Updated) && t.Teaser.CacheSettings.IsNeedCache);
                 var teasersToDelete = deletedTeasers.Concat(changedTeasers).ToList();
                 await Task.WhenAll(new List<Task>
                                        {
@@ -402,7 +402,7 @@ namespace PromotionService.Modules
                                          if (!string.IsNullOrEmpty(chosenAction.Argument) && CommonFactory.IsBindingExist(typeof(IStoreProvider)))
                                          {
                                              var storeProvider = CommonFactory.GetInstance<IStoreProvider>();
-                                             var buyingTask = SynchronizationContextProvider.PostAsync(async () => await storeProvider.BuyAsync(chosenAction.Argument, isUnscheduled: false));
+                                             var buyingTask = SynchronizationContextProvider.PostAsync(async () => await storeProvider.BuyAsync(chosenAction.Argument, necessaryShowPopup: false));
                                              tasks.Add(buyingTask);
                                          }
 

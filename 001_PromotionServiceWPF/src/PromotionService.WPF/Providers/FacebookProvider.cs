@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using CommonToolkit.Core.DependencyInjection.Factory;
 using CommonToolkit.Core.Storage;
-using PromotionService.Constants;
 using PromotionService.DataAccess;
 using PromotionService.Extensions;
 using PromotionService.Interfaces;

@@ -66,7 +66,7 @@ namespace PromotionService.Providers
                 case MessageType.Rate:
                     folder = "Messages/Rate/{0}.mst";
                     break;
-                case MessageType.Updated:
+                case MessageType.Update:
                     folder = "Messages/Update/{0}.mst";
                     break;
                 case MessageType.System:

@@ -33,17 +33,17 @@ namespace PromotionService.Providers
 
                 response.Result = new CompositeTeaserResponse();
                 response.Result.ActiveTeasers.AddRange(activeFromCache);
-                response.ResultAccessMode = DataAccessMode.CacheOnly;
+                response.ResultAccessMode = DataAccessMode.Inner;
             }
             else
             {
-                response.ResultAccessMode = DataAccessMode.OnlineOnly;
+                response.ResultAccessMode = DataAccessMode.Network;
             }
         }
 
         private static async Task ProcessOnlineMode(Response<CompositeTeaserResponse> response, List<Teaser> existingCache, string cacheKey)
         {
-            response.ResultAccessMode = DataAccessMode.OnlineOnly;
+            response.ResultAccessMode = DataAccessMode.Network;
             existingCache = existingCache ?? new List<Teaser>();
 
             var uncachedTeasers = response.Result.ActiveTeasers.Where(teaser => teaser.Teaser.CacheSettings.IsNeedCache == false).ToList();
@@ -61,7 +61,7 @@ namespace PromotionService.Providers
                 { 
                     if (existingCache[i].Id == teaserResponse.Teaser.Id)
                     {
-                        teaserResponse.Teaser.Condition = Condition.Singular;
+                        teaserResponse.Teaser.Condition = Condition.Updated;
                         existingCache[i] = teaserResponse.Teaser;
                         xamlTemplates[i] = teaserResponse.Xaml;
                         isNeedForCache = true;
@@ -72,7 +72,7 @@ namespace PromotionService.Providers
                 if (!wasFound)
                 {
                     isNeedForCache = true;
-                    teaserResponse.Teaser.Condition = Condition.New;
+                    teaserResponse.Teaser.Condition = Condition.Added;
                     existingCache.Add(teaserResponse.Teaser);
                     xamlTemplates.Add(teaserResponse.Xaml);
                 }

@@ -50,7 +50,7 @@ namespace PromotionService.Extensions
 					break;
 			}
 
-			return $"https://api.campaign-backend.example/{prefix}{address}";
+			return string.Format(Constants.ServerAddressPattern, prefix, address);
 		}
 	}
 }

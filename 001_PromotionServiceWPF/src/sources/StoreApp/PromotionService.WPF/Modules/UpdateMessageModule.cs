@@ -11,7 +11,7 @@ namespace PromotionService.Modules
 			CacheKey = "UpdateMessageCache";
 
 			UpdateAction = RedirectToStore;
-			MessageType = MessageType.UpdateMessage;
+			MessageType = MessageType.Update;
 		}
 
 		public async void RedirectToStore()

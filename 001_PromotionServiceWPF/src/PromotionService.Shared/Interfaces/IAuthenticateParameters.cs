@@ -1,0 +1,6 @@
+namespace PromotionService.Interfaces
+{
+	public interface IAuthenticateParameters
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace PromotionService.Interfaces
+{
+	internal interface IPromotionBackgroundTaskProvider
+	{
+		void UnregisterPromotionBackgroundTasks();
+
+		Task RegisterPushUpdateBackgroundTaskAsync();
+	}
+}

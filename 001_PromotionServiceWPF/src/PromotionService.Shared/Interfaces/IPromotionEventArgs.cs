@@ -1,0 +1,11 @@
+using PromotionService.Models;
+
+namespace PromotionService.Interfaces
+{
+	public interface IPromotionEventArgs
+	{
+		PromotionEventType EventType { get; }
+
+		object Argument { get; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace PromotionService.Interfaces
+{
+	internal interface IUpdateMessageModule : IModule
+	{
+	}
+}

@@ -1,0 +1,11 @@
+namespace PromotionService.Models
+{
+	public enum ButtonType
+	{
+		Ok,
+		Cancel,
+		Rate,
+		Close,
+		Later
+	}
+}

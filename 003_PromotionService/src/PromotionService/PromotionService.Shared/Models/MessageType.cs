@@ -1,0 +1,9 @@
+namespace PromotionService.Models
+{
+	public enum MessageType
+	{
+		Rate,
+		Update,
+		System
+	}
+}

@@ -1,0 +1,10 @@
+namespace PromotionService.Models
+{
+	public enum PromotionServices
+	{
+		UpdateMessage,
+		RateMessage,
+		SystemMessage,
+		Teaser
+	}
+}

@@ -1,0 +1,8 @@
+namespace PromotionService.Models
+{
+	public enum PurchaseShowBlockerType
+	{
+		AllIdentifiers,
+		AnyIdentifier
+	}
+}

@@ -1,0 +1,11 @@
+namespace PromotionService.Models
+{
+	public enum ShowType
+	{
+		Instant,
+		WithDelay,
+		OnConcretePage,
+		AfterLaunchCount,
+		AfterEvent
+	}
+}

@@ -1,0 +1,8 @@
+namespace PromotionService.Models
+{
+	public enum TeaserActionResult
+	{
+		Delay,
+		MarkAsClosed
+	}
+}

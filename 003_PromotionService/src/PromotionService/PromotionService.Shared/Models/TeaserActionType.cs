@@ -1,0 +1,10 @@
+namespace PromotionService.Models
+{
+	public enum TeaserActionType
+	{
+		CloseTeaser,
+		FinancialTransaction,
+		Link,
+		NavigateToPage
+	}
+}
