@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CommonToolkit.Core.DependencyInjection.Factory;
+using CommonToolkit.Core.Storage;
+using CommonToolkit.Core.Store;
+using Newtonsoft.Json.Linq;
+using PromotionService.Models;
+using PromotionService.Providers;
+using Xunit;
+
+namespace PromotionService.Tests
+{
+    /// <summary>
+    /// The teasers' paths up to the WPF window that shows them: the window itself can't open here.
+    /// </summary>
+    public class TeaserTests
+    {
+        private static readonly string[] TeaserService = { "Teaser" };
+
+        public TeaserTests()
+        {
+            CommonFactory.Bind<IStoreProvider, Store>();
+        }
+
+        [Fact]
+        public async Task CachedTeaserKeepsItsTemplateAndIsShownOfflineFromTheCache()
+        {
+            Host.Reset(new { services = TeaserService, teasers = Data.Teasers(5, Data.Teaser(1)) });
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserShow), "the teaser");
+
+            Assert.Equal(Data.Xaml, Host.ReadLocalFile("Teasers/1.tml"));
+            Assert.NotNull(Host.ReadLocalFile("Teasers/1.tst"));
+            Assert.Equal("5", Assert.Single(Host.CallsTo("promote/v1/RegisterUserTeaserCache/")).Headers["X-Teaser-Version"]);
+
+            Host.NewModules();
+            Host.Events.Clear();
+            Host.Backend.Stop();
+            try
+            {
+                await Distributor.Instance.InitializeAsync(Host.Configuration());
+                await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserShow), "the cached teaser");
+            }
+            finally
+            {
+                Host.Backend.Start();
+            }
+
+            var cached = Assert.Single(await CacheProvider.Instance.ReadFromCacheAsync<List<Teaser>>("TeaserCache"));
+            Assert.Equal(Data.Xaml, await TeaserTemplateProvider.GetTeaserTemplateAsync(cached));
+        }
+
+        [Fact]
+        public async Task TeaserBlockedByBoughtProductsIsCancelledForGood()
+        {
+            var blocker = new { Type = "AnyIdentifier", Argument = "gold, pro" };
+            Host.Reset(new { services = TeaserService, teasers = Data.Teasers(1, Data.Teaser(1, blocker: blocker)) });
+            Store.Receipts["pro"] = "receipt";
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => (Host.ReadLocalFile("Teasers/1.tst") ?? string.Empty).Contains("\"IsCancelled\":true"), "the cancelled state");
+
+            Store.Receipts.Clear();
+            Host.NewModules();
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => Host.CallsTo("promote/v1/GetTeasers/").Count == 2, "the second start");
+            await Task.Delay(300);
+            Assert.DoesNotContain(PromotionEventType.TeaserShow, Host.EventTypes());
+        }
+
+        [Fact]
+        public async Task TeaserActionSettingsOfTheOldFormBecomeTheDefaultAction()
+        {
+            var teaser = JObject.FromObject(Data.Teaser(3));
+            var settings = (JObject)teaser["Teaser"];
+            settings.Remove("ActionSettings");
+            settings["TeaserActionSettings"] = JObject.FromObject(new { Action = "Link", Argument = "http://example.com/offer" });
+            Host.Reset(new { services = TeaserService, teasers = Data.Teasers(1, teaser) });
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => Host.ReadLocalFile("TeaserCache") != null, "the teaser cache");
+
+            var action = Assert.Single(await CacheProvider.Instance.ReadFromCacheAsync<List<Teaser>>("TeaserCache")).Actions[Teaser.DefaultActionKey];
+            Assert.Equal((TeaserActionType.Link, "http://example.com/offer"), (action.Type, action.Argument));
+        }
+
+        [Fact]
+        public async Task AfterEventTeaserWaitsForItsEvent()
+        {
+            var levelUp = Data.Teaser(1, "AfterEvent", "Purchased,LevelUp");
+            var offer = Data.Teaser(2, "AfterEvent", "Offer", action: "FinancialTransaction", actionArgument: "pro");
+            Host.Reset(new { services = TeaserService, teasers = Data.Teasers(1, levelUp, offer) });
+            Store.Receipts["pro"] = "receipt";
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => Host.ReadLocalFile("Teasers/1.tst") != null && Host.ReadLocalFile("Teasers/2.tst") != null, "the teasers to start");
+            await Task.Delay(300);
+
+            await Distributor.Instance.TryInvokeTeaserByEvent("Achievement");
+            await Distributor.Instance.TryInvokeTeaserByEvent("Offer");
+            Assert.Contains("\"IsCancelled\":true", Host.ReadLocalFile("Teasers/2.tst"));
+            Assert.Empty(Host.Events);
+
+            // The teaser window can't open here: the call fails after the teaser has begun to show.
+            await Record.ExceptionAsync(() => Distributor.Instance.TryInvokeTeaserByEvent("levelup"));
+            Assert.Equal("TeaserShow,TeaserHidden", string.Join(",", Host.EventTypes()));
+        }
+    }
+}
