@@ -85,6 +85,8 @@ namespace PromotionService.Tests
 
         public static MessageBox MessageBox => (MessageBox)CommonFactory.GetInstance<IMessageBoxProvider>();
 
+        public static IStorageProvider Storage => CommonFactory.GetInstance<IStorageProvider>();
+
         public static string LocalFolder => ApplicationData.Current.LocalFolder.Path;
 
         public static PromotionServiceConfiguration Configuration(string apiSecret = "secret")

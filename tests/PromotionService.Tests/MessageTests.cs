@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Threading.Tasks;
-using CommonToolkit.Core.DependencyInjection.Factory;
-using CommonToolkit.Core.Storage;
 using Newtonsoft.Json.Linq;
 using PromotionService.Models;
 using PromotionService.Models.EventArgs;
@@ -53,8 +51,9 @@ namespace PromotionService.Tests
             Assert.Empty(Host.MessageBox.Shown);
 
             Host.NewModules();
+            Host.MessageBox.ButtonsToPress.Clear();
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => Host.MessageBox.Shown.Count == 1, "the delayed message");
+            await Host.WaitUntilAsync(() => Host.MessageBox.Shown.Count == 1 && StateOf("Messages/Rate/1.mst").Contains("\"IsNeedShowLater\":false"), "the delayed message");
             Assert.Equal("Later one", Host.MessageBox.Shown[0].Title);
         }
 
@@ -62,7 +61,7 @@ namespace PromotionService.Tests
         public async Task OldRatedSettingKeepsTheRateModuleFromStarting()
         {
             Host.Reset(new { services = RateService, rateMessages = Data.Messages(1, new[] { Data.Message(1, "Rate us") }) });
-            CommonFactory.GetInstance<IStorageProvider>().WriteToSettings("isRated", true);
+            Host.Storage.WriteToSettings("isRated", true);
             await Distributor.Instance.InitializeAsync(Host.Configuration());
             await Task.Delay(300);
 

@@ -28,7 +28,7 @@ namespace PromotionService.Tests
         {
             Host.Reset(new { services = TeaserService, teasers = Data.Teasers(5, Data.Teaser(1)) });
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserShow), "the teaser");
+            await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserHidden), "the teaser");
 
             Assert.Equal(Data.Xaml, Host.ReadLocalFile("Teasers/1.tml"));
             Assert.NotNull(Host.ReadLocalFile("Teasers/1.tst"));
@@ -40,7 +40,7 @@ namespace PromotionService.Tests
             try
             {
                 await Distributor.Instance.InitializeAsync(Host.Configuration());
-                await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserShow), "the cached teaser");
+                await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserHidden), "the cached teaser");
             }
             finally
             {
@@ -77,7 +77,7 @@ namespace PromotionService.Tests
             settings["TeaserActionSettings"] = JObject.FromObject(new { Action = "Link", Argument = "http://example.com/offer" });
             Host.Reset(new { services = TeaserService, teasers = Data.Teasers(1, teaser) });
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => Host.ReadLocalFile("TeaserCache") != null, "the teaser cache");
+            await Host.WaitUntilAsync(() => Host.EventTypes().Contains(PromotionEventType.TeaserHidden), "the teaser");
 
             var action = Assert.Single(await CacheProvider.Instance.ReadFromCacheAsync<List<Teaser>>("TeaserCache")).Actions[Teaser.DefaultActionKey];
             Assert.Equal((TeaserActionType.Link, "http://example.com/offer"), (action.Type, action.Argument));
