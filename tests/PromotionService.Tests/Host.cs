@@ -118,13 +118,11 @@ namespace PromotionService.Tests
             }
 
             ApplicationInfo.Platform = PlatformType.WPF;
-            ApplicationInfo.IsFirstRun = false;
             MessageBox.Shown.Clear();
             MessageBox.ButtonsToPress.Clear();
             Store.Receipts.Clear();
             Backend.Data = JObject.FromObject(data ?? new { services = new string[0] });
             Backend.Calls.Clear();
-            Distributor.Instance.ClearInitialize();
             NewModules();
             Events.Clear();
         }
@@ -219,15 +217,13 @@ namespace PromotionService.Tests
     {
         public static PlatformType Platform { get; set; } = PlatformType.WPF;
 
-        public static bool IsFirstRun { get; set; }
-
         public PlatformType PlatformType => Platform;
 
         public DeviceType DeviceType => DeviceType.Desktop;
 
         public string Version => "1.2.3.4";
 
-        public bool IsApplicaitionFirstRun => IsFirstRun;
+        public bool IsApplicaitionFirstRun => false;
 
         public string ApplicationInternalName => "TestApp";
     }
