@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Threading.Tasks;
+using CommonToolkit.Core.DependencyInjection.Factory;
 using Newtonsoft.Json.Linq;
+using PromotionService.Interfaces;
 using PromotionService.Models;
 using PromotionService.Models.EventArgs;
 using Xunit;
@@ -162,6 +164,19 @@ namespace PromotionService.Tests
             await Host.WaitUntilAsync(() => Host.CallsTo("promote/v1/RegisterUserCache/").Count == 2, "the second start");
             await Task.Delay(300);
             Assert.Single(Host.MessageBox.Shown);
+        }
+
+        [Fact]
+        public async Task SystemMessageOkRaisesOkAndFinishesTheModule()
+        {
+            Host.Reset(new { services = new[] { "SystemMessage" }, systemMessages = Data.Messages(1, new[] { Data.Message(1, "Maintenance", buttons: "Ok") }) });
+            Host.MessageBox.ButtonsToPress.Add("Ok");
+            var finished = false;
+            CommonFactory.GetInstance<ISystemMessageModule>().Finished += (sender, e) => finished = true;
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            await Host.WaitUntilAsync(() => finished, "the module to finish");
+
+            Assert.Equal(PromotionEventType.Ok, Assert.IsType<SystemMessageEventArgs>(Assert.Single(Host.Events)).EventType);
         }
 
         private static string StateOf(string path)

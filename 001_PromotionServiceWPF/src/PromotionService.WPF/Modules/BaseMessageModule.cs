@@ -257,7 +257,7 @@ namespace PromotionService.Modules
                     return () =>
                     {
                         InvokeActionEvent(PromotionEventType.Ok);
-                        UpdateAction.Invoke();
+                        UpdateAction?.Invoke();
                         CheckNavigationSubscription(message);
                         TryToFinish();
                     };
