@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Threading;
 using CommonToolkit.Controls.MessageBox;
+using CommonToolkit.Core;
 using CommonToolkit.Core.AppInfo;
 using CommonToolkit.Core.DependencyInjection.Factory;
 using CommonToolkit.Core.FileSystem;
@@ -44,14 +47,41 @@ namespace Example
             Distributor.Instance.PurchaseEnabledChanged += (sender, e) => Console.WriteLine($"Purchase enabled: {e.OldValue} -> {e.NewValue}");
             Distributor.Instance.IsDirectNavigationToStoreChanged += (sender, e) => Console.WriteLine($"Direct navigation to store: {e.OldValue} -> {e.NewValue}");
             var configuration = new PromotionServiceConfiguration { ApiKey = args[0], ApiSecret = args[1], DistributedBy = args[2] };
-            Distributor.Instance.InitializeAsync(configuration).Wait();
-            Console.WriteLine("Started. Type a button's number to press it; Enter on an empty line quits.");
 
-            var messageBox = (ConsoleMessageBox)CommonFactory.GetInstance<IMessageBoxProvider>();
-            string line;
-            while ((line = Console.ReadLine()) != null && (messageBox.TryAnswer(line) || line.Length > 0))
+            // The main thread is the UI thread: its dispatcher runs the SDK's timers and the answers, as clicks.
+            var dispatcher = Dispatcher.CurrentDispatcher;
+            SynchronizationContext.SetSynchronizationContext(new DispatcherContext());
+            SynchronizationContextProvider.Initialize();
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(async () =>
             {
-            }
+                await Distributor.Instance.InitializeAsync(configuration);
+                Console.WriteLine("Started. Type a button's number to press it; Enter on an empty line quits.");
+            }));
+            var messageBox = (ConsoleMessageBox)CommonFactory.GetInstance<IMessageBoxProvider>();
+            new Thread(() =>
+            {
+                string line;
+                while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+                {
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => messageBox.Answer(line)));
+                }
+
+                Environment.Exit(0);
+            }) { IsBackground = true }.Start();
+            Dispatcher.Run();
+        }
+    }
+
+    /// <summary>
+    /// Posts work to the dispatcher of the thread that made it (Mono has no DispatcherSynchronizationContext).
+    /// </summary>
+    internal class DispatcherContext : SynchronizationContext
+    {
+        private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            this.dispatcher.BeginInvoke(DispatcherPriority.Normal, d, state);
         }
     }
 
@@ -99,22 +129,20 @@ namespace Example
         /// <summary>
         /// Presses the button whose number the line holds, on the first message waiting.
         /// </summary>
-        /// <returns>False when no message waits for an answer.</returns>
-        public bool TryAnswer(string line)
+        public void Answer(string line)
         {
-            (string Title, string Content, List<CustomButton> Buttons, TaskCompletionSource<bool> Answered) message;
             lock (this.messages)
             {
                 if (this.messages.Count == 0)
                 {
-                    return false;
+                    return;
                 }
 
-                message = this.messages.Peek();
+                var message = this.messages.Peek();
                 if (!int.TryParse(line, out var number) || number < 1 || number > message.Buttons.Count)
                 {
                     Console.WriteLine($"Type a number from 1 to {message.Buttons.Count}.");
-                    return true;
+                    return;
                 }
 
                 this.messages.Dequeue();
@@ -126,8 +154,6 @@ namespace Example
                     Print(next.Title, next.Content, next.Buttons);
                 }
             }
-
-            return true;
         }
 
         private static void Print(string title, string content, List<CustomButton> buttons)
