@@ -72,7 +72,7 @@ namespace Prism.Regions
         internal void Navigate(Uri source)
         {
             this.Journal.CurrentEntry = new RegionNavigationJournalEntry(source);
-            this.Navigated?.Invoke(this, new RegionNavigationEventArgs(new NavigationContext(this, source)));
+            this.Navigated?.Invoke(this, new RegionNavigationEventArgs(new NavigationContext(this)));
         }
     }
 
@@ -93,15 +93,12 @@ namespace Prism.Regions
 
     public sealed class NavigationContext
     {
-        internal NavigationContext(RegionNavigationService navigationService, Uri uri)
+        internal NavigationContext(RegionNavigationService navigationService)
         {
             this.NavigationService = navigationService;
-            this.Uri = uri;
         }
 
         public RegionNavigationService NavigationService { get; }
-
-        public Uri Uri { get; }
     }
 
     public sealed class RegionNavigationEventArgs : EventArgs

@@ -31,11 +31,11 @@ namespace Windows.ApplicationModel
 
 namespace Windows.ApplicationModel.Background
 {
-    public enum BackgroundAccessStatus { Unspecified, AlwaysAllowed, AllowedSubjectToSystemPolicy, DeniedBySystemPolicy, DeniedByUser }
+    public enum BackgroundAccessStatus { AllowedSubjectToSystemPolicy }
 
-    public enum SystemTriggerType { Invalid, InternetAvailable }
+    public enum SystemTriggerType { InternetAvailable }
 
-    public enum SystemConditionType { Invalid, InternetAvailable }
+    public enum SystemConditionType { InternetAvailable }
 
     public interface IBackgroundTrigger
     {
@@ -50,12 +50,9 @@ namespace Windows.ApplicationModel.Background
         public SystemTrigger(SystemTriggerType triggerType, bool oneShot)
         {
             this.TriggerType = triggerType;
-            this.OneShot = oneShot;
         }
 
         public SystemTriggerType TriggerType { get; }
-
-        public bool OneShot { get; }
     }
 
     public sealed class MaintenanceTrigger : IBackgroundTrigger
@@ -63,22 +60,16 @@ namespace Windows.ApplicationModel.Background
         public MaintenanceTrigger(uint freshnessTime, bool oneShot)
         {
             this.FreshnessTime = freshnessTime;
-            this.OneShot = oneShot;
         }
 
         public uint FreshnessTime { get; }
-
-        public bool OneShot { get; }
     }
 
     public sealed class SystemCondition : IBackgroundCondition
     {
         public SystemCondition(SystemConditionType conditionType)
         {
-            this.ConditionType = conditionType;
         }
-
-        public SystemConditionType ConditionType { get; }
     }
 
     public static class BackgroundExecutionManager
@@ -91,7 +82,6 @@ namespace Windows.ApplicationModel.Background
 
     public sealed class BackgroundTaskBuilder
     {
-        private readonly List<IBackgroundCondition> conditions = new List<IBackgroundCondition>();
         private IBackgroundTrigger trigger;
 
         public string Name { get; set; }
@@ -105,7 +95,6 @@ namespace Windows.ApplicationModel.Background
 
         public void AddCondition(IBackgroundCondition condition)
         {
-            this.conditions.Add(condition);
         }
 
         public BackgroundTaskRegistration Register()
@@ -115,7 +104,7 @@ namespace Windows.ApplicationModel.Background
                 throw new InvalidOperationException("A background task needs a trigger.");
             }
 
-            var registration = new BackgroundTaskRegistration(this.Name, this.trigger, this.conditions);
+            var registration = new BackgroundTaskRegistration(this.Name, this.trigger);
             lock (BackgroundTaskRegistration.Registrations)
             {
                 BackgroundTaskRegistration.Registrations.Add(registration.TaskId, registration);
@@ -132,11 +121,10 @@ namespace Windows.ApplicationModel.Background
     {
         internal static readonly Dictionary<Guid, BackgroundTaskRegistration> Registrations = new Dictionary<Guid, BackgroundTaskRegistration>();
 
-        internal BackgroundTaskRegistration(string name, IBackgroundTrigger trigger, IEnumerable<IBackgroundCondition> conditions)
+        internal BackgroundTaskRegistration(string name, IBackgroundTrigger trigger)
         {
             this.Name = name;
             this.Trigger = trigger;
-            this.Conditions = new List<IBackgroundCondition>(conditions);
         }
 
         public static IReadOnlyDictionary<Guid, BackgroundTaskRegistration> AllTasks
@@ -156,8 +144,6 @@ namespace Windows.ApplicationModel.Background
 
         public IBackgroundTrigger Trigger { get; }
 
-        public IReadOnlyList<IBackgroundCondition> Conditions { get; }
-
         public void Unregister(bool cancelTask)
         {
             lock (Registrations)
@@ -171,11 +157,10 @@ namespace Windows.ApplicationModel.Background
 namespace Windows.ApplicationModel.Store
 {
     /// <summary>
-    /// The licence of the running program: this stand-in knows no licence, so it is never active.
+    /// The licence of the running program, which this stand-in doesn't know.
     /// </summary>
     public sealed class LicenseInformation
     {
-        public bool IsActive => false;
     }
 
     public sealed class UnfulfilledConsumable

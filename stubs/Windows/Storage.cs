@@ -14,13 +14,13 @@ using Windows.Storage.Streams;
 
 namespace Windows.Storage
 {
-    public enum CreationCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists, OpenIfExists }
+    public enum CreationCollisionOption { ReplaceExisting, FailIfExists, OpenIfExists }
 
-    public enum NameCollisionOption { GenerateUniqueName, ReplaceExisting, FailIfExists }
+    public enum NameCollisionOption { ReplaceExisting }
 
     public enum FileAccessMode { Read, ReadWrite }
 
-    public enum StorageDeleteOption { Default, PermanentDelete }
+    public enum StorageDeleteOption { PermanentDelete }
 
     /// <summary>
     /// The package's data stores: its local and roaming folders and its local settings.
