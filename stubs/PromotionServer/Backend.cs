@@ -1,13 +1,17 @@
 // Stand-in for the promotion backend, which can't be had here. It serves the services, settings, messages,
 // teasers and listen info of a JSON data file (or of data handed in by a test) on the routes the SDK calls,
 // answers 401 when a request's HMAC signature does not verify with the API key and secret it was started with,
-// and records and prints every call.
+// and records and prints every call. Its port is the proxy that https_proxy names: it answers each CONNECT over
+// TLS with backend.pfx, a certificate for the SDK's backend host issued by backend-ca.crt.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -63,10 +67,14 @@ namespace PromotionServer
             { "teasers", new[] { "TeaserVersion", "promote/v1/RegisterUserTeaserCache/", "X-Teaser-Version" } }
         };
 
+        private static readonly X509Certificate2 Certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backend.pfx"), string.Empty);
+
         private readonly string apiKey;
         private readonly string apiSecret;
         private readonly int port;
         private HttpListener listener;
+        private TcpListener proxy;
+        private int listenerPort;
 
         public Backend(int port, string apiKey, string apiSecret, JObject data)
         {
@@ -105,15 +113,82 @@ namespace PromotionServer
 
         public void Start()
         {
+            var freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            this.listenerPort = ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
             this.listener = new HttpListener();
-            this.listener.Prefixes.Add($"http://*:{this.port}/");
+            this.listener.Prefixes.Add($"http://*:{this.listenerPort}/");
             this.listener.Start();
+            this.proxy = new TcpListener(IPAddress.Loopback, this.port);
+            this.proxy.Start();
             Task.Run(this.ListenAsync);
+            Task.Run(this.AcceptTunnelsAsync);
         }
 
         public void Stop()
         {
             this.listener.Close();
+            this.proxy.Stop();
+        }
+
+        private async Task AcceptTunnelsAsync()
+        {
+            var proxy = this.proxy;
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await proxy.AcceptTcpClientAsync().ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
+                _ = Task.Run(() => this.TunnelAsync(client));
+            }
+        }
+
+        /// <summary>
+        /// Answers a CONNECT, then opens TLS with the client and passes what it sends on to the listener.
+        /// </summary>
+        private async Task TunnelAsync(TcpClient client)
+        {
+            using (client)
+            using (var listenerClient = new TcpClient())
+            {
+                try
+                {
+                    var stream = client.GetStream();
+                    var connect = string.Empty;
+                    while (!connect.EndsWith("\r\n\r\n", StringComparison.Ordinal))
+                    {
+                        var next = stream.ReadByte();
+                        if (next < 0)
+                        {
+                            return;
+                        }
+
+                        connect += (char)next;
+                    }
+
+                    var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                    await stream.WriteAsync(established, 0, established.Length).ConfigureAwait(false);
+                    using (var tls = new SslStream(stream))
+                    {
+                        await tls.AuthenticateAsServerAsync(Certificate).ConfigureAwait(false);
+                        await listenerClient.ConnectAsync(IPAddress.Loopback, this.listenerPort).ConfigureAwait(false);
+                        var plain = listenerClient.GetStream();
+                        await Task.WhenAny(tls.CopyToAsync(plain), plain.CopyToAsync(tls)).ConfigureAwait(false);
+                    }
+                }
+                catch (Exception)
+                {
+                    // The client, or a stopped backend, closed the connection.
+                }
+            }
         }
 
         private async Task ListenAsync()
@@ -137,7 +212,7 @@ namespace PromotionServer
         private void Answer(HttpListenerContext context)
         {
             var request = context.Request;
-            var url = request.RawUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? request.RawUrl : request.Url.AbsoluteUri;
+            var url = "https://" + request.UserHostName + request.RawUrl;
             byte[] body;
             using (var buffer = new MemoryStream())
             {

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using PromotionService.DataAccess;
+using PromotionService.Extensions;
 using PromotionService.Models.EventArgs;
 using Windows.Storage;
 using Xunit;
@@ -17,7 +20,8 @@ namespace PromotionService.Tests
             var distributor = Distributor.Instance;
             var wasPurchaseEnabled = distributor.IsPurchaseEnabled;
             var wasDirectNavigation = distributor.IsDirectNavigationToStore;
-            Host.Backend.Data = JObject.FromObject(new { services = new string[0], settings = new { is_purchase_enabled = !wasPurchaseEnabled, is_direct_navigation_to_store = !wasDirectNavigation } });
+            // 99 stands for a service that this version of the SDK doesn't know: it is skipped.
+            Host.Backend.Data = JObject.FromObject(new { services = new[] { 99 }, settings = new { is_purchase_enabled = !wasPurchaseEnabled, is_direct_navigation_to_store = !wasDirectNavigation } });
             GenericPromotionEventArgs<bool> purchaseChange = null;
             GenericPromotionEventArgs<bool> navigationChange = null;
             EventHandler<GenericPromotionEventArgs<bool>> onPurchase = (sender, e) => purchaseChange = e;
@@ -49,6 +53,19 @@ namespace PromotionService.Tests
             await distributor.InitializeAsync(Host.Configuration());
             Assert.Single(Host.CallsTo("v1/RegisterUser/"));
             Assert.Equal(2, Host.CallsTo("v1/GetAvailableServices/").Count);
+        }
+
+        [Fact]
+        public async Task PostParametersAreSentAsAFormBody()
+        {
+            Host.Reset();
+            await Distributor.Instance.InitializeAsync(Host.Configuration());
+            var request = new PromotionRequest<bool> { Method = HttpMethod.Post, Parameters = { ["rating"] = "5", ["comment"] = "very good" } };
+            Assert.True((await request.ExecuteWithLinkCheckerAsync("v1/SaveTeaserActionExecuted")).IsSuccess);
+
+            var call = Assert.Single(Host.CallsTo("promote/v1/SaveTeaserActionExecuted"));
+            Assert.Equal("rating=5&comment=very%20good", call.Body);
+            Assert.StartsWith("application/x-www-form-urlencoded", call.Headers["Content-Type"]);
         }
 
         [Fact]

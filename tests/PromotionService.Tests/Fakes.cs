@@ -37,7 +37,7 @@ namespace PromotionService.Tests
 
         public Task<string> GetProductFormattedPriceAsync(string productId) => Task.FromResult(string.Empty);
 
-        public Task<string> GetProductReceiptAsync(string productId) => Task.FromResult(Receipts[productId]);
+        public Task<string> GetProductReceiptAsync(string productId) => Task.FromResult(Receipts[productId] ?? throw new InvalidOperationException("The store has no receipt for " + productId));
 
         public Task<bool> IsAnyProductPurchasedAsync(params string[] productIds) => Task.FromResult(productIds.Any(Receipts.ContainsKey));
 

@@ -35,7 +35,7 @@ namespace PromotionService.Tests
 {
     /// <summary>
     /// Does the host application's part: binds its services into CommonFactory, runs a UI thread, starts the
-    /// backend stand-in behind http_proxy, and resets the state between tests.
+    /// backend stand-in behind https_proxy, and resets the state between tests.
     /// </summary>
     internal static class Host
     {
@@ -54,7 +54,7 @@ namespace PromotionService.Tests
             listener.Stop();
             Backend = new Backend(port, "key", "secret", new JObject());
             Backend.Start();
-            Environment.SetEnvironmentVariable("http_proxy", $"http://127.0.0.1:{port}/");
+            Environment.SetEnvironmentVariable("https_proxy", $"http://127.0.0.1:{port}/");
 
             var started = new ManualResetEventSlim();
             var uiThread = new Thread(() =>

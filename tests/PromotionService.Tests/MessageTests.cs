@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Linq;
 using System.Threading.Tasks;
 using CommonToolkit.Core.DependencyInjection.Factory;
 using Newtonsoft.Json.Linq;
@@ -150,20 +151,23 @@ namespace PromotionService.Tests
         }
 
         [Fact]
-        public async Task SystemMessageIsShownUntilCancelled()
+        public async Task SystemMessagesAreShownUntilCancelled()
         {
-            Host.Reset(new { services = new[] { "SystemMessage" }, systemMessages = Data.Messages(1, new[] { Data.Message(1, "Maintenance", buttons: "Cancel") }) });
+            var messages = new[] { Data.Message(1, "Maintenance", buttons: "Cancel"), Data.Message(2, "Outage", buttons: "Cancel") };
+            Host.Reset(new { services = new[] { "SystemMessage" }, systemMessages = Data.Messages(1, messages) });
             Host.MessageBox.ButtonsToPress.Add("Cancel");
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => IsCancelled("Messages/System/1.mst"), "the cancelled state");
-            Assert.Equal("Maintenance", Assert.Single(Host.MessageBox.Shown).Title);
-            Assert.Equal(PromotionEventType.Cancel, Assert.IsType<SystemMessageEventArgs>(Assert.Single(Host.Events)).EventType);
+            await Host.WaitUntilAsync(() => IsCancelled("Messages/System/1.mst") && IsCancelled("Messages/System/2.mst"), "both cancelled states");
+            Assert.Equal(new[] { "Maintenance", "Outage" }, Host.MessageBox.Shown.Select(shown => shown.Title).OrderBy(title => title));
+            Assert.All(Host.Events, e => Assert.Equal(PromotionEventType.Cancel, Assert.IsType<SystemMessageEventArgs>(e).EventType));
 
+            // Every message is cancelled: nothing shows, and the module finishes.
             Host.NewModules();
+            var finished = false;
+            CommonFactory.GetInstance<ISystemMessageModule>().Finished += (sender, e) => finished = true;
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => Host.CallsTo("promote/v1/RegisterUserCache/").Count == 2, "the second start");
-            await Task.Delay(300);
-            Assert.Single(Host.MessageBox.Shown);
+            await Host.WaitUntilAsync(() => finished, "the module to finish");
+            Assert.Equal(2, Host.MessageBox.Shown.Count);
         }
 
         [Fact]

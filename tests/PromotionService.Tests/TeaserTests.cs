@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -5,6 +6,7 @@ using CommonToolkit.Core.DependencyInjection.Factory;
 using CommonToolkit.Core.Storage;
 using CommonToolkit.Core.Store;
 using Newtonsoft.Json.Linq;
+using PromotionService.Interfaces;
 using PromotionService.Models;
 using PromotionService.Providers;
 using Xunit;
@@ -57,15 +59,41 @@ namespace PromotionService.Tests
             var blocker = new { Type = "AnyIdentifier", Argument = "gold, pro" };
             Host.Reset(new { services = TeaserService, teasers = Data.Teasers(1, Data.Teaser(1, blocker: blocker)) });
             Store.Receipts["pro"] = "receipt";
+            var finished = false;
+            CommonFactory.GetInstance<ITeaserModule>().Finished += (sender, e) => finished = true;
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => (Host.ReadLocalFile("Teasers/1.tst") ?? string.Empty).Contains("\"IsCancelled\":true"), "the cancelled state");
+            await Host.WaitUntilAsync(() => finished && (Host.ReadLocalFile("Teasers/1.tst") ?? string.Empty).Contains("\"IsCancelled\":true"), "the cancelled state");
 
             Store.Receipts.Clear();
             Host.NewModules();
+            finished = false;
+            CommonFactory.GetInstance<ITeaserModule>().Finished += (sender, e) => finished = true;
             await Distributor.Instance.InitializeAsync(Host.Configuration());
-            await Host.WaitUntilAsync(() => Host.CallsTo("promote/v1/GetTeasers/").Count == 2, "the second start");
-            await Task.Delay(300);
+            await Host.WaitUntilAsync(() => finished, "the second start to finish");
             Assert.DoesNotContain(PromotionEventType.TeaserShow, Host.EventTypes());
+        }
+
+        [Fact]
+        public async Task TeaserThatFailsToShowLetsTheTeasersQueuedBehindItShow()
+        {
+            Host.Reset();
+            var teaser = JObject.FromObject(Data.Teaser(1)).ToObject<TeaserResponse>();
+            Task queued = null;
+
+            // A teaser window is modal: while it opens, the UI thread queues the next teaser.
+            EventHandler queueNext = (sender, e) => queued = queued ?? PromotionService.TeaserService.ShowTeaserAsync(teaser, null, null, null);
+            PromotionService.TeaserService.TeaserOpening += queueNext;
+            try
+            {
+                // The teaser window can't open here: each teaser fails to show.
+                await Record.ExceptionAsync(() => PromotionService.TeaserService.ShowTeaserAsync(teaser, null, null, null));
+                Assert.Same(queued, await Task.WhenAny(queued, Task.Delay(5000)));
+                Assert.NotNull(queued.Exception);
+            }
+            finally
+            {
+                PromotionService.TeaserService.TeaserOpening -= queueNext;
+            }
         }
 
         [Fact]

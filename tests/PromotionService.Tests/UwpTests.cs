@@ -66,6 +66,11 @@ namespace PromotionService.Tests
             await push.UnregisterAsync();
             Assert.True((await Host.Storage.ReadFromFileAsync<PushSettings>("PromotionService.PushSettings")).IsDisabled);
             Assert.Null(await Host.Storage.ReadFromFileAsync<PushResponse>("PushCache"));
+
+            // Registered again with the same channel, push is connected again.
+            await push.StartAsync();
+            Assert.Equal(2, Host.CallsTo("push/v1/GetListenInfo/").Count);
+            Assert.Equal("promotions", (await Host.Storage.ReadFromFileAsync<PushResponse>("PushCache")).HubName);
         }
 
         [Fact]
@@ -123,6 +128,18 @@ namespace PromotionService.Tests
             ((Store)CommonFactory.GetInstance<IStoreProvider>()).RaisePurchaseSuccessful("silver", "receipt-silver");
             await Host.WaitUntilAsync(() => Host.CallsTo("v1/RegisterUserInAppPurchases/").Count == 2, "the purchase report");
             Assert.Equal("[\"receipt-silver\"]", Host.CallsTo("v1/RegisterUserInAppPurchases/")[1].Body);
+
+            // Receipts that can't be fetched fail the report, to be sent again at the next start.
+            Host.Storage.WriteToSettings("PromotionService.LastPurchaseUpdate", 0L);
+            foreach (var product in new[] { "a", "b", "c", "d", "e" })
+            {
+                Store.Receipts[product] = null;
+            }
+
+            var start = new StoreModule().StartAsync();
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(5000)));
+            Assert.NotNull(start.Exception);
+            Assert.Equal(0L, Host.Storage.ReadFromSettings<long>("PromotionService.LastPurchaseUpdate"));
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace PromotionService
 		/// <summary>
 		/// Specifies the server URL for promotion services. Please use string.Format method to build a full adress.
 		/// </summary>
-		internal const string ServerAddressPattern = "http://api.promotion-server.example/{0}{1}";
+		internal const string ServerAddressPattern = "https://api.promotion-server.example/{0}{1}";
 
 		/// <summary>
 		/// Specifies a prefix for promotion services.

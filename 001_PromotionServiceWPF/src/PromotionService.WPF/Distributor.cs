@@ -268,7 +268,7 @@ namespace PromotionService
                                 currentModule = CommonFactory.GetInstance<ITeaserModule>();
                                 break;
                             default:
-                                throw new ArgumentOutOfRangeException("service");
+                                continue;
                         }
 
                         LaunchModule(currentModule);

@@ -40,7 +40,7 @@ namespace PromotionService
 
             if (isFirst)
             {
-                await ShowQueuedTeasersAsync().ConfigureAwait(false);
+                ShowQueuedTeasersAsync().FireAndForget();
             }
 
             await item.DisplayingTask.Task.ConfigureAwait(false);
@@ -60,6 +60,10 @@ namespace PromotionService
                 try
                 {
                     await ShowInTeaserControlAsync(item);
+                }
+                catch (Exception exception)
+                {
+                    item.DisplayingTask.TrySetException(exception);
                 }
                 finally
                 {

@@ -54,7 +54,7 @@ namespace PromotionService.DataAccess
             this.Headers.Add("X-OS-Version", this.GetSystemVersion());
             this.Headers.Add("X-Store-Region", this.GetGeographicRegion());
             this.Headers.Add("X-ClientLibrary-Version", this.GetClientLibraryVersion());
-            this.Headers.Add("X-TimeZone", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours.ToString());
+            this.Headers.Add("X-TimeZone", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours.ToString(CultureInfo.InvariantCulture));
             this.Headers.Add("X-Local-DateTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
             this.Headers.Add("X-Distributed-By", Configuration.DistributedBy);
             this.Headers.Add("X-OS", "Windows 10");

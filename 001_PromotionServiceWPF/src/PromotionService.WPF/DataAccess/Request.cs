@@ -203,7 +203,7 @@ namespace PromotionService.DataAccess
                 result.RequestUri = new Uri(this.state.Link);
                 if (!String.IsNullOrEmpty(this.state.ParametersData))
                 {
-                    result.Content = new StringContent(this.state.ParametersData);
+                    result.Content = new StringContent(this.state.ParametersData.Substring(1), Encoding.UTF8, "application/x-www-form-urlencoded");
                 }
                 else if (this.PostContent != null)
                 {

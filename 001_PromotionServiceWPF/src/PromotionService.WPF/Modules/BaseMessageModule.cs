@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -28,11 +30,12 @@ namespace PromotionService.Modules
 
         protected readonly IMessageBoxProvider MessageBoxProvider = CommonFactory.GetInstance<IMessageBoxProvider>();
         protected readonly IApplicationInfo ApplicationInfo = CommonFactory.GetInstance<IApplicationInfo>();
-        private readonly Dictionary<int, EventHandler<RegionNavigationEventArgs>> navigationHandlers = new Dictionary<int, EventHandler<RegionNavigationEventArgs>>();
+        private readonly ConcurrentDictionary<int, EventHandler<RegionNavigationEventArgs>> navigationHandlers = new ConcurrentDictionary<int, EventHandler<RegionNavigationEventArgs>>();
 
         private IRegionManager regionManager;
         private int messagesWithDelay;
         private int startToShowing;
+        private bool isAnyMessageShown;
 
         protected string ApiAddress;
         protected string CacheKey;
@@ -70,10 +73,17 @@ namespace PromotionService.Modules
                 await Task.WhenAll(t1, t2).ConfigureAwait(false);
                 if (messagesResponse.Result.ActiveMessages.Any())
                 {
+                    var startTasks = new List<Task>();
                     foreach (var message in messagesResponse.Result.ActiveMessages)
                     {
                         message.Type = MessageType;
-                        StartMessageAsync(message).FireAndForget();
+                        startTasks.Add(StartMessageAsync(message));
+                    }
+                    await Task.WhenAll(startTasks).ConfigureAwait(false);
+                    //none of the messages was shown: nothing else finishes the module
+                    if (!isAnyMessageShown)
+                    {
+                        TryToFinish();
                     }
                 }
                 else
@@ -163,13 +173,14 @@ namespace PromotionService.Modules
                     Name = moduleButton.Title,
                     Action = () =>
                     {
-                        startToShowing--;
+                        Interlocked.Decrement(ref startToShowing);
                         ChooseAction(message, moduleButton.Type)?.Invoke();
                     }
                 };
                 buttons.Add(item);
             }
-            startToShowing++;
+            Interlocked.Increment(ref startToShowing);
+            isAnyMessageShown = true;
             await SynchronizationContextProvider.PostAsync(async () =>
             {
                 await MessageBoxProvider.ShowAsync(message.Content, message.Title, buttons);
@@ -204,7 +215,7 @@ namespace PromotionService.Modules
                     region.NavigationService.Navigated += appNavigatedHandler;
                 }
             }
-            navigationHandlers.Add(message.Id, appNavigatedHandler);
+            navigationHandlers.TryAdd(message.Id, appNavigatedHandler);
         }
 
         private async Task ShowMessageWithDelayAsync(MessageResponse message, string argument)
@@ -219,10 +230,10 @@ namespace PromotionService.Modules
                     {
                         timer.Stop();
                         timer.Tick -= tickHandler;
-                        messagesWithDelay--;
+                        Interlocked.Decrement(ref messagesWithDelay);
                         await ShowInstantMessage(message).ConfigureAwait(false);
                     };
-                    messagesWithDelay++;
+                    Interlocked.Increment(ref messagesWithDelay);
                     timer.Tick += tickHandler;
                     timer.Start();
                 });
@@ -262,7 +273,7 @@ namespace PromotionService.Modules
                         TryToFinish();
                     };
                 case ButtonType.Cancel:
-                    return CancelAction ?? (CancelAction = async () =>
+                    return CancelAction ?? (async () =>
                     {
                         InvokeActionEvent(PromotionEventType.Cancel);
                         CheckNavigationSubscription(message);
@@ -293,7 +304,7 @@ namespace PromotionService.Modules
                         Application.Current.Shutdown();
                     });
                 case ButtonType.Later:
-                    return LaterAction ?? (LaterAction = async () =>
+                    return LaterAction ?? (async () =>
                     {
                         InvokeActionEvent(PromotionEventType.Later);
                         CheckNavigationSubscription(message);
@@ -346,7 +357,7 @@ namespace PromotionService.Modules
             if (regionManager != null && navigationHandlers.ContainsKey(message.Id))
             {
                 var handler = navigationHandlers[message.Id];
-                navigationHandlers.Remove(message.Id);
+                navigationHandlers.TryRemove(message.Id, out _);
                 foreach (var region in regionManager.Regions)
                 {
                     region.NavigationService.Navigated -= handler;

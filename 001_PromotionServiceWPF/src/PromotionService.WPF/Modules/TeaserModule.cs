@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
@@ -30,12 +32,13 @@ namespace PromotionService.Modules
     internal class TeaserModule : ITeaserModule
     {
         private const string CacheKey = "TeaserCache";
-        private readonly Dictionary<int, EventHandler<RegionNavigationEventArgs>> navigationHandlers = new Dictionary<int, EventHandler<RegionNavigationEventArgs>>();
+        private readonly ConcurrentDictionary<int, EventHandler<RegionNavigationEventArgs>> navigationHandlers = new ConcurrentDictionary<int, EventHandler<RegionNavigationEventArgs>>();
         private readonly IApplicationInfo applicationInfo = CommonFactory.GetInstance<IApplicationInfo>();
         private readonly List<TeaserResponse> eventTeasers = new List<TeaserResponse>();
         private IRegionManager regionManager;
         private int teasersWithDelay;
         private int startToShowing;
+        private bool isAnyTeaserShown;
 
         public TeaserModule()
         {
@@ -85,9 +88,17 @@ namespace PromotionService.Modules
                 await Task.WhenAll(new List<Task>(createdAndModifiedTeasers.Select(teaserResponse => TeaserTemplateProvider.SaveTeaserTemplateAsync(teaserResponse)))).ConfigureAwait(false);
                 if (teasers.Result.ActiveTeasers.Any())
                 {
+                    var startTasks = new List<Task>();
                     foreach (var teaser in teasers.Result.ActiveTeasers)
                     {
-                        StartTeaserAsync(teaser).FireAndForget();
+                        startTasks.Add(StartTeaserAsync(teaser));
+                    }
+
+                    await Task.WhenAll(startTasks).ConfigureAwait(false);
+                    //none of the teasers was shown or waits for an event: nothing else finishes the module
+                    if (!isAnyTeaserShown && !eventTeasers.Any())
+                    {
+                        TryToFinish();
                     }
                 }
                 else
@@ -126,7 +137,11 @@ namespace PromotionService.Modules
                             isShowed = await ShowTeaserAfterLaunchCount(teaser, delaySettings.Argument, teaserState.LaunchedCount).ConfigureAwait(false);
                             break;
                         case DelayType.AfterApplicationEvent:
-                            eventTeasers.Add(teaser);
+                            lock (eventTeasers)
+                            {
+                                eventTeasers.Add(teaser);
+                            }
+
                             break;
                         default:
                             throw new ArgumentException("Type");
@@ -198,7 +213,11 @@ namespace PromotionService.Modules
 
                     break;
                 case ShowType.AfterEvent:
-                    eventTeasers.Add(teaser);
+                    lock (eventTeasers)
+                    {
+                        eventTeasers.Add(teaser);
+                    }
+
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Type");
@@ -255,20 +274,21 @@ namespace PromotionService.Modules
             {
                 Action<string> tapAction = parameter =>
                                                {
-                                                   startToShowing--;
+                                                   Interlocked.Decrement(ref startToShowing);
                                                    DetermineTapAction(teaserResponse, parameter)?.Invoke();
                                                };
                 Action closeAction = () =>
                                          {
-                                             startToShowing--;
+                                             Interlocked.Decrement(ref startToShowing);
                                              DetermineCloseAction(teaserResponse)?.Invoke();
                                          };
                 Action rateAction = () =>
                                         {
-                                            startToShowing--;
+                                            Interlocked.Decrement(ref startToShowing);
                                             DetermineRateAction(teaserResponse)?.Invoke();
                                         };
-                startToShowing++;
+                Interlocked.Increment(ref startToShowing);
+                isAnyTeaserShown = true;
                 await SynchronizationContextProvider.PostAsync(async () => await TeaserService.ShowTeaserAsync(teaserResponse, tapAction, closeAction, rateAction).ConfigureAwait(false)).ConfigureAwait(false);
             }
             else
@@ -291,7 +311,7 @@ namespace PromotionService.Modules
                                                                                          {
                                                                                              timer.Stop();
                                                                                              timer.Tick -= tickHandler;
-                                                                                             teasersWithDelay--;
+                                                                                             Interlocked.Decrement(ref teasersWithDelay);
                                                                                              if (await CheckAvailablityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
                                                                                              {
                                                                                                  await ShowInstantTeaserWithXamlCheck(teaser).ConfigureAwait(false);
@@ -301,7 +321,7 @@ namespace PromotionService.Modules
                                                                                                  await MarkTeaserAsCanceledAsync(teaser.Teaser).ConfigureAwait(false);
                                                                                              }
                                                                                          };
-                                                                       teasersWithDelay++;
+                                                                       Interlocked.Increment(ref teasersWithDelay);
                                                                        timer.Tick += tickHandler;
                                                                        timer.Start();
                                                                    });
@@ -341,7 +361,7 @@ namespace PromotionService.Modules
                     }
                 }
 
-                navigationHandlers.Add(teaser.Teaser.Id, appNavigatedHandler);
+                navigationHandlers.TryAdd(teaser.Teaser.Id, appNavigatedHandler);
             }
         }
 
@@ -532,7 +552,7 @@ namespace PromotionService.Modules
             if (navigationHandlers.ContainsKey(teaser.Teaser.Id))
             {
                 var handler = navigationHandlers[teaser.Teaser.Id];
-                navigationHandlers.Remove(teaser.Teaser.Id);
+                navigationHandlers.TryRemove(teaser.Teaser.Id, out _);
                 if (regionManager != null)
                 {
                     foreach (var region in regionManager.Regions)
@@ -555,16 +575,23 @@ namespace PromotionService.Modules
                     }
                     else if (teaser.Teaser.DelaySettings.Type == DelayType.AfterApplicationEvent)
                     {
-                        if (!eventTeasers.Contains(teaser))
+                        lock (eventTeasers)
                         {
-                            eventTeasers.Add(teaser);
+                            if (!eventTeasers.Contains(teaser))
+                            {
+                                eventTeasers.Add(teaser);
+                            }
                         }
                     }
 
                     break;
                 case TeaserActionResult.MarkAsClosed:
                     teaserState.IsCancelled = true;
-                    eventTeasers.Remove(teaser);
+                    lock (eventTeasers)
+                    {
+                        eventTeasers.Remove(teaser);
+                    }
+
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(actionResult));
@@ -623,7 +650,12 @@ namespace PromotionService.Modules
 
         public async Task TryInvokeTeaserByEvent(string eventId)
         {
-            var allTeasers = eventTeasers.ToList();
+            List<TeaserResponse> allTeasers;
+            lock (eventTeasers)
+            {
+                allTeasers = eventTeasers.ToList();
+            }
+
             foreach (var teaser in allTeasers)
             {
                 if ((await TeaserStateProvider.GetTeaserStateAsync(teaser.Teaser).ConfigureAwait(false)).IsNeedShowLater)

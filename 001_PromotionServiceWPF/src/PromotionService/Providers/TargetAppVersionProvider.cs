@@ -38,7 +38,7 @@ namespace PromotionService.Providers
 
                     var deviceFamilyVersion = AnalyticsInfo.VersionInfo.DeviceFamily;
 
-                    foreach (var child in dependenciesNode.Nodes())
+                    foreach (var child in dependenciesNode.Elements())
                     {
                         var dependencyItem = (XElement)child;
                         if (dependencyItem.Name?.LocalName == TargetDeviceFamilyNodeName)

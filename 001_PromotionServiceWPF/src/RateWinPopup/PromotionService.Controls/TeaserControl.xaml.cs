@@ -200,6 +200,7 @@ namespace PromotionService.Controls
 		public new void Close()
 		{
 			base.Close();
+			this.ClosedAction();
 		}
 
 		private void Hide()

@@ -43,6 +43,7 @@ namespace PromotionService.Modules
 		public async Task UnregisterAsync()
 		{
 			await storageProvider.WriteToFileAsync<PushResponse>("PushCache", null).ConfigureAwait(false);
+			await storageProvider.WriteToFileAsync<string>("ChannelCache", null).ConfigureAwait(false);
 
 			await MarkSettingsAsDisabledAsync().ConfigureAwait(false);
 		}

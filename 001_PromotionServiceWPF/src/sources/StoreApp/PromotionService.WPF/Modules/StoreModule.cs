@@ -65,7 +65,7 @@ namespace PromotionService.Modules
 			{
 				activeProducts = await storeProvider.GetActiveProductsAsync().ConfigureAwait(false);
 			}
-			catch (Exception) { }
+			catch (Exception) { isShouldUpdate = false; }
 
 			if (activeProducts != null && activeProducts.Any())
 			{
@@ -78,17 +78,22 @@ namespace PromotionService.Modules
 						await semaphorSlim.WaitAsync().ConfigureAwait(false);
 						Task task = Task.Run(async () =>
 						{
-							var receipt = await storeProvider.GetProductReceiptAsync(activeProduct.ProductId);
-
-							if (!string.IsNullOrEmpty(receipt))
+							try
 							{
-								lock (receiptsLock)
+								var receipt = await storeProvider.GetProductReceiptAsync(activeProduct.ProductId);
+
+								if (!string.IsNullOrEmpty(receipt))
 								{
-									receipts.Add(receipt);
+									lock (receiptsLock)
+									{
+										receipts.Add(receipt);
+									}
 								}
 							}
-
-							semaphorSlim.Release();
+							finally
+							{
+								semaphorSlim.Release();
+							}
 						});
 						tasks.Add(task);
 					}
