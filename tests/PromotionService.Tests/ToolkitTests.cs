@@ -58,6 +58,14 @@ namespace PromotionService.Tests
 
             Assert.True(await provider.IsFileExistAsync("copy/a.txt"));
             Assert.Equal("b", await ReadAsync(provider, "target/inner/b.txt"));
+
+            // Two copies between the same two files in opposite directions, started while both files are open, both end.
+            var openSource = await provider.OpenFileAsync("source/a.txt", FileMode.Open);
+            var openCopy = await provider.OpenFileAsync("copy/a.txt", FileMode.Open);
+            var copies = Task.WhenAll(provider.CopyAsync("source/a.txt", "copy/a.txt"), provider.CopyAsync("copy/a.txt", "source/a.txt"));
+            openSource.Dispose();
+            openCopy.Dispose();
+            Assert.Same(copies, await Task.WhenAny(copies, Task.Delay(5000)));
             Assert.Equal(new[] { "a.txt" }, (await provider.FindFilesAsync("target/")).Select(file => file.Name));
 
             Assert.True(await provider.DeleteFileAsync("copy/a.txt"));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,7 +15,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
     {
         private const int StreamBufferSize = 4096;
 
-        private Dictionary<string, AsyncLock> allFilesLocks = new Dictionary<string, AsyncLock>();
+        private ConcurrentDictionary<string, AsyncLock> allFilesLocks = new ConcurrentDictionary<string, AsyncLock>();
 
         /// <summary>
 		/// Synchronization object that guards creation of file lock objects.
@@ -118,7 +119,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
                 try
                 {
                     // Check a file existens.
-                    var parentLocation = await OpenLocationAsync(path, creationDisposition != CreationCollisionOption.FailIfExists);
+                    var parentLocation = await OpenLocationAsync(path, creationDisposition != CreationCollisionOption.FailIfExists || mode == FileMode.CreateNew);
 
                     if (parentLocation != null)
                     {
@@ -313,8 +314,10 @@ namespace CommonToolkit.Core.FileSystem.UWP
 
             if (fromFile.FormattedPath != toFile.FormattedPath || fromFile.StorageType != toFile.StorageType)
             {
-                using (await GetLocker(fromFile).LockAsync())
-                using (await GetLocker(toFile).LockAsync())
+                // Copies between the same two files lock them in the same order, whatever their direction.
+                var isFromLockedFirst = string.CompareOrdinal(fromFile.StorageType + fromFile.FormattedPath, toFile.StorageType + toFile.FormattedPath) < 0;
+                using (await GetLocker(isFromLockedFirst ? fromFile : toFile).LockAsync())
+                using (await GetLocker(isFromLockedFirst ? toFile : fromFile).LockAsync())
                 {
                     // Open location of source file
                     var inputLocation = await OpenLocationAsync(fromFile).ConfigureAwait(false);
@@ -479,12 +482,12 @@ namespace CommonToolkit.Core.FileSystem.UWP
             foreach (var child in childs)
             {
                 FileSystemPath fromFile = new FileSystemPath(fromFolder.Path, child.Name);
+                FileSystemPath toFile = new FileSystemPath(toFolder.Path, child.Name);
+                var isFromLockedFirst = string.CompareOrdinal(fromFile.StorageType + fromFile.FormattedPath, toFile.StorageType + toFile.FormattedPath) < 0;
 
-                using (await GetLocker(fromFile).LockAsync())
+                using (await GetLocker(isFromLockedFirst ? fromFile : toFile).LockAsync())
                 {
-                    FileSystemPath toFile = new FileSystemPath(toFolder.Path, child.Name);
-
-                    using (await GetLocker(toFile).LockAsync())
+                    using (await GetLocker(isFromLockedFirst ? toFile : fromFile).LockAsync())
                     {
                         await child.CopyAsync(toFolder.Folder, child.Name, NameCollisionOption.ReplaceExisting);
                     }
@@ -552,7 +555,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
                     if (!allFilesLocks.TryGetValue(filePath, out result))
                     {
                         result = new AsyncLock();
-                        allFilesLocks.Add(filePath, result);
+                        allFilesLocks.TryAdd(filePath, result);
                     }
                 }
             }
