@@ -45,6 +45,10 @@ namespace PromotionService.Tests
         public async Task PushModuleSendsAChangedChannelAndKeepsItsSettings()
         {
             Host.Reset(PushData);
+
+            // As a background task's start does, the configuration comes from its file.
+            await Host.Storage.WriteToFileAsync("PromotionService.Configuration", Host.Configuration());
+            await this.StartInBackgroundAsync();
             var push = new PushModule();
             var events = new List<IPromotionEventArgs>();
             push.OnActionOccurred += (sender, e) => events.Add(e);
