@@ -63,7 +63,7 @@ namespace Example
                 string line;
                 while (!string.IsNullOrEmpty(line = Console.ReadLine()))
                 {
-                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => messageBox.Answer(line)));
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action<string>(messageBox.Answer), line);
                 }
 
                 Environment.Exit(0);

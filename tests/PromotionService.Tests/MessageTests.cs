@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CommonToolkit.Core.DependencyInjection.Factory;
@@ -181,6 +183,33 @@ namespace PromotionService.Tests
             await Host.WaitUntilAsync(() => finished, "the module to finish");
 
             Assert.Equal(PromotionEventType.Ok, Assert.IsType<SystemMessageEventArgs>(Assert.Single(Host.Events)).EventType);
+        }
+
+        [Fact]
+        public void ExamplePressesPastedAnswersInTheirOrder()
+        {
+            Host.Reset(new { services = RateService, rateMessages = Data.Messages(1, new[] { Data.Message(1, "Rate us", buttons: new[] { "Rate", "Later", "Cancel" }) }) });
+            var start = new ProcessStartInfo("mono", "Example.exe key secret tests") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            using (var example = Process.Start(start))
+            {
+                string line;
+                while ((line = example.StandardOutput.ReadLine()) != null && line != "  [3] Cancel")
+                {
+                }
+
+                // Both lines arrive before the dispatcher presses the first: Later, then nothing is waiting.
+                example.StandardInput.Write("2\n1\n");
+                example.StandardInput.Flush();
+                while ((line = example.StandardOutput.ReadLine()) != null && !line.StartsWith("Action:"))
+                {
+                }
+
+                example.Kill();
+                Assert.Equal("Action: Later (RateMessageEventArgs)", line);
+            }
+
+            Directory.Delete(start.EnvironmentVariables["XDG_DATA_HOME"], true);
         }
 
         private static string StateOf(string path)
