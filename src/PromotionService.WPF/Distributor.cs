@@ -211,7 +211,7 @@ namespace PromotionService
             }
 
             var jsonResponse = await request
-                                   .ExecuteWithLinkCheckerAsync<object>("v1/RegisterUser/")
+                                   .ExecuteWithLinkCheckerAsync<object>(Constants.LinkRegisterUser)
                                    .ConfigureAwait(false);
 
             return jsonResponse?.Error == null;
@@ -298,11 +298,11 @@ namespace PromotionService
 
                 Configuration =
                     await storageProvider.ReadFromFileAsync<PromotionServiceConfiguration>(
-                        "PromotionService.Configuration").ConfigureAwait(false);
+                        Constants.ConfigurationFileName).ConfigureAwait(false);
                 if (Configuration != null && !Configuration.IsEmpty)
                 {
                     var pushSettings =
-                        await storageProvider.ReadFromFileAsync<PushSettings>("PromotionService.PushSettings")
+                        await storageProvider.ReadFromFileAsync<PushSettings>(Constants.PushSettingsFileName)
                             .ConfigureAwait(false);
 
                     if (pushSettings != null && !pushSettings.IsDisabled)
@@ -329,7 +329,7 @@ namespace PromotionService
             if (configuration != null && !configuration.IsEmpty)
             {
                 await CommonFactory.GetInstance<CommonToolkit.Core.Storage.IStorageProvider>().WriteToFileAsync(
-                    "PromotionService.Configuration",
+                    Constants.ConfigurationFileName,
                     configuration).ConfigureAwait(false);
             }
         }
@@ -352,8 +352,8 @@ namespace PromotionService
             var request = new PromotionRequest<ServicesResponse>();
             var jsonResponse = await request
                                    .GetResponseWithLinkCheckerAsync<ServicesResponse>(
-                                       "v1/GetAvailableServices/",
-                                       "ServicesCache",
+                                       Constants.LinkAvailableServices,
+                                       Constants.ServicesCacheKey,
                                        new GenericCacher<ServicesResponse>())
                                    .ConfigureAwait(false);
 

@@ -57,7 +57,7 @@ namespace PromotionService.DataAccess
             this.Headers.Add("X-TimeZone", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalHours.ToString(CultureInfo.InvariantCulture));
             this.Headers.Add("X-Local-DateTime", DateTime.Now.ToString("yyyyMMddHHmmss"));
             this.Headers.Add("X-Distributed-By", Configuration.DistributedBy);
-            this.Headers.Add("X-OS", "Windows 10");
+            this.Headers.Add("X-OS", Constants.VersionWindows10);
         }
         /// <summary>
         /// Method create HttpClientHandler. This implementation sign request by HMAC hash
@@ -150,20 +150,20 @@ namespace PromotionService.DataAccess
                 IApplicationInfo info = CommonFactory.GetInstance<IApplicationInfo>();
                 if (info.PlatformType == PlatformType.WPF)
                 {
-                    platform = "desktop-wpf";
+                    platform = Constants.PlatformDesktopWpf;
                 }
                 else
                 {
                     switch (info.DeviceType)
                     {
                         case DeviceType.Desktop:
-                            platform = "desktop";
+                            platform = Constants.PlatformDesktop;
                             break;
                         case DeviceType.Mobile:
-                            platform = "mobile";
+                            platform = Constants.PlatformMobile;
                             break;
                         case DeviceType.XBox:
-                            platform = "xbox";
+                            platform = Constants.PlatformXbox;
                             break;
                     }
                 }

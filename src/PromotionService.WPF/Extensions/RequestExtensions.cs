@@ -35,18 +35,18 @@ namespace PromotionService.Extensions
 
 			switch (address)
 			{
-				case "v1/RegisterUserVote/":
-				case "v1/GetRateMessages/":
-				case "v1/GetSystemMessages/":
-				case "v1/GetUpdateMessages/":
-				case "v1/RegisterUserCache/":
-				case "v1/GetTeasers/":
-				case "v1/RegisterUserTeaserCache/":
-				case "v1/SaveTeaserActionExecuted":
-					prefix = "promote/";
+				case Constants.LinkRegisterVote:
+				case Constants.LinkGetRateService:
+				case Constants.LinkGetSystemService:
+				case Constants.LinkGetUpdateService:
+				case Constants.LinkRegisterUserCache:
+				case Constants.LinkGetTeasersService:
+				case Constants.LinkRegisterUserTeaserCache:
+				case Constants.LinkSaveTeaserActionExecuted:
+					prefix = Constants.PromotePrefix;
 					break;
-				case "v1/GetListenInfo/":
-					prefix = "push/";
+				case Constants.PushGetListenInfo:
+					prefix = Constants.PushPrefix;
 					break;
 			}
 

@@ -66,7 +66,7 @@ namespace PromotionService.Modules
                         Method = System.Net.Http.HttpMethod.Post,
                         Headers = { ["X-Message-Version"] = messagesResponse.Result.MessageVersion.ToString() }
                     };
-                    await request.ExecuteWithLinkCheckerAsync("v1/RegisterUserCache/").ConfigureAwait(false);
+                    await request.ExecuteWithLinkCheckerAsync(Constants.LinkRegisterUserCache).ConfigureAwait(false);
                 }
                 var t1 = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.DeletedMessages);
                 var t2 = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.ActiveMessages.Where(msg => msg.Condition == Condition.Deactivated));

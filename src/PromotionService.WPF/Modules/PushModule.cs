@@ -42,8 +42,8 @@ namespace PromotionService.Modules
 
 		public async Task UnregisterAsync()
 		{
-			await storageProvider.WriteToFileAsync<PushResponse>("PushCache", null).ConfigureAwait(false);
-			await storageProvider.WriteToFileAsync<string>("ChannelCache", null).ConfigureAwait(false);
+			await storageProvider.WriteToFileAsync<PushResponse>(Constants.PushCacheKey, null).ConfigureAwait(false);
+			await storageProvider.WriteToFileAsync<string>(Constants.ChannelCacheKey, null).ConfigureAwait(false);
 
 			await MarkSettingsAsDisabledAsync().ConfigureAwait(false);
 		}
@@ -62,19 +62,19 @@ namespace PromotionService.Modules
 
 			if (!string.IsNullOrEmpty(pushId))
 			{
-				var cachedId = await storageProvider.ReadFromFileAsync<string>("ChannelCache");
+				var cachedId = await storageProvider.ReadFromFileAsync<string>(Constants.ChannelCacheKey);
 				if (pushId != cachedId)
 				{
 					var response = await new PromotionRequest<PushResponse>
 					{
 						Headers = {{ ChannelUrlHeader, pushId }}
-					}.GetResponseWithLinkCheckerAsync("v1/GetListenInfo/", "PushCache", new GenericCacher<PushResponse>()).ConfigureAwait(false);
+					}.GetResponseWithLinkCheckerAsync(Constants.PushGetListenInfo, Constants.PushCacheKey, new GenericCacher<PushResponse>()).ConfigureAwait(false);
 
 					if (response.IsSuccess)
 					{
 						isConnected = true;
 
-						await storageProvider.WriteToFileAsync("ChannelCache", pushId).ConfigureAwait(false);
+						await storageProvider.WriteToFileAsync(Constants.ChannelCacheKey, pushId).ConfigureAwait(false);
 					}
 				}
 			}
@@ -97,7 +97,7 @@ namespace PromotionService.Modules
 
 		private async Task InitializePushSettingsAsync()
 		{
-			var pushSettings = await storageProvider.ReadFromFileAsync<PushSettings>("PromotionService.PushSettings");
+			var pushSettings = await storageProvider.ReadFromFileAsync<PushSettings>(Constants.PushSettingsFileName);
 
 			settings = pushSettings ?? new PushSettings();
 		}
@@ -131,7 +131,7 @@ namespace PromotionService.Modules
 
 		private async Task RewritePushSettingsAsync()
 		{
-			await storageProvider.WriteToFileAsync("PromotionService.PushSettings", settings);
+			await storageProvider.WriteToFileAsync(Constants.PushSettingsFileName, settings);
 		}
 	}
 }

@@ -14,8 +14,8 @@ namespace PromotionService.Modules
 
         public RateMessageModule()
         {
-            ApiAddress = "v1/GetRateMessages/";
-            CacheKey = "RateMessageCache";
+            ApiAddress = Constants.LinkGetRateService;
+            CacheKey = Constants.RateMessageCacheKey;
             RateTask = VoteAsync;
             MessageType = MessageType.Rate;
         }
@@ -51,7 +51,7 @@ namespace PromotionService.Modules
         {
             var request = new PromotionRequest<object>();
             //try to ochestrate server with status about 'thanked'
-            return (await request.ExecuteWithLinkCheckerAsync("v1/RegisterUserVote/").ConfigureAwait(false)).IsSuccess;
+            return (await request.ExecuteWithLinkCheckerAsync(Constants.LinkRegisterVote).ConfigureAwait(false)).IsSuccess;
         }
     }
 }

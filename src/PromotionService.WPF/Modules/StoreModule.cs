@@ -128,7 +128,7 @@ namespace PromotionService.Modules
 				{
 					PostContent = receipts,
 					Method = HttpMethod.Post
-				}.ExecuteWithLinkCheckerAsync("v1/RegisterUserInAppPurchases/").ConfigureAwait(false);
+				}.ExecuteWithLinkCheckerAsync(Constants.StoreRegisterPurchasesInfo).ConfigureAwait(false);
 
 				isSend = response.IsSuccess;
 			}

@@ -7,8 +7,8 @@ namespace PromotionService.Modules
     {
         public SystemMessageModule()
         {
-            ApiAddress = "v1/GetSystemMessages/";
-            CacheKey = "SystemMessageCache";
+            ApiAddress = Constants.LinkGetSystemService;
+            CacheKey = Constants.SystemMessageCacheKey;
             MessageType = MessageType.System;
         }
     }

@@ -63,7 +63,7 @@ namespace PromotionService.Modules
                 teasersRequest.Headers["X-Result-Type"] = "all";
             }
 
-            var teasers = await teasersRequest.GetResponseWithLinkCheckerAsync("v1/GetTeasers/", CacheKey, new TeaserCacher()).ConfigureAwait(false);
+            var teasers = await teasersRequest.GetResponseWithLinkCheckerAsync(Constants.LinkGetTeasersService, CacheKey, new TeaserCacher()).ConfigureAwait(false);
             if (teasers?.Result != null)
             {
                 if (!teasers.HasError && teasers.ResultAccessMode == DataAccessMode.Network)
@@ -73,7 +73,7 @@ namespace PromotionService.Modules
                         Method = HttpMethod.Post,
                         Headers = { { "X-Teaser-Version", teasers.Result.TeaserVersion.ToString() } }
                     };
-                    await confirmationRequest.ExecuteWithLinkCheckerAsync("v1/RegisterUserTeaserCache/").ConfigureAwait(false);
+                    await confirmationRequest.ExecuteWithLinkCheckerAsync(Constants.LinkRegisterUserTeaserCache).ConfigureAwait(false);
                 }
 
                 var deletedTeasers = teasers.Result.DeletedTeasers.Select(t => t.Teaser);
@@ -612,7 +612,7 @@ namespace PromotionService.Modules
                                   { "X-Action-Key", actionKey }
                               }
                           };
-            await request.ExecuteWithLinkCheckerAsync("v1/SaveTeaserActionExecuted");
+            await request.ExecuteWithLinkCheckerAsync(Constants.LinkSaveTeaserActionExecuted);
         }
 
         private void InvokeActionEvent(PromotionEventType eventType, object argument = null)

@@ -7,8 +7,8 @@ namespace PromotionService.Modules
 	{
 		public UpdateMessageModule()
 		{
-			ApiAddress = "v1/GetUpdateMessages/";
-			CacheKey = "UpdateMessageCache";
+			ApiAddress = Constants.LinkGetUpdateService;
+			CacheKey = Constants.UpdateMessageCacheKey;
 
 			UpdateAction = RedirectToStore;
 			MessageType = MessageType.Update;

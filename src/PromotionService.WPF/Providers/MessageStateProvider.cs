@@ -64,13 +64,13 @@ namespace PromotionService.Providers
             switch (message.Type)
             {
                 case MessageType.Rate:
-                    folder = "Messages/Rate/{0}.mst";
+                    folder = Constants.RatePathFormat;
                     break;
                 case MessageType.Update:
-                    folder = "Messages/Update/{0}.mst";
+                    folder = Constants.UpdatePathFormat;
                     break;
                 case MessageType.System:
-                    folder = "Messages/System/{0}.mst";
+                    folder = Constants.SystemPathFormat;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Type");

@@ -60,7 +60,7 @@ namespace PromotionService.Providers
 
         private static string MakeFilePath(Teaser teaser)
         {
-            return string.Format("Teasers/{0}.tst", teaser.Id);
+            return string.Format(Constants.TeaserStatePathFormat, teaser.Id);
         }
 
         #endregion        

@@ -64,7 +64,7 @@ namespace PromotionService.Providers
 
         private static string MakeFilePath(Teaser teaser)
         {
-            return string.Format("Teasers/{0}.tml", teaser.Id);
+            return string.Format(Constants.TeaserXamlPathFormat, teaser.Id);
         }
 
         #endregion        
