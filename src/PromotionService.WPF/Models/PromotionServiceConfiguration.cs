@@ -9,10 +9,10 @@ namespace PromotionService.Models
 	public class PromotionServiceConfiguration
 	{
 		[DataMember(Name = "api_key")] 
-		string hashedApiKey;
+		string encodedApiKey;
 
 		[DataMember(Name = "api_secret")] 
-		string hashedApiSecret;
+		string encodedApiSecret;
 
 		[IgnoreDataMember]
 		public string ApiKey { get; set; }
@@ -36,18 +36,18 @@ namespace PromotionService.Models
 		}
 
 		[OnDeserialized]
-		internal void OnDesertialized(StreamingContext context)
+		internal void OnDeserializedMethod(StreamingContext context)
 		{
-			if (!string.IsNullOrEmpty(hashedApiSecret))
+			if (!string.IsNullOrEmpty(encodedApiSecret))
 			{
-				var hash2 = Convert.FromBase64String(hashedApiSecret);
-				ApiSecret = Encoding.UTF8.GetString(hash2, 0, hash2.Length);
+				var bytes = Convert.FromBase64String(encodedApiSecret);
+				ApiSecret = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 			}
 
-			if (!string.IsNullOrEmpty(hashedApiKey))
+			if (!string.IsNullOrEmpty(encodedApiKey))
 			{
-				var hash2 = Convert.FromBase64String(hashedApiKey);
-				ApiKey = Encoding.UTF8.GetString(hash2, 0, hash2.Length);
+				var bytes = Convert.FromBase64String(encodedApiKey);
+				ApiKey = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 			}
 		}
 
@@ -56,14 +56,14 @@ namespace PromotionService.Models
 		{
 			if (!string.IsNullOrEmpty(ApiSecret))
 			{
-				var hash = Encoding.UTF8.GetBytes(ApiSecret);
-				hashedApiSecret = Convert.ToBase64String(hash);
+				var bytes = Encoding.UTF8.GetBytes(ApiSecret);
+				encodedApiSecret = Convert.ToBase64String(bytes);
 			}
 
 			if (!string.IsNullOrEmpty(ApiKey))
 			{
-				var hash = Encoding.UTF8.GetBytes(ApiKey);
-				hashedApiKey = Convert.ToBase64String(hash);
+				var bytes = Encoding.UTF8.GetBytes(ApiKey);
+				encodedApiKey = Convert.ToBase64String(bytes);
 			}
 		}
 

@@ -34,7 +34,7 @@ namespace PromotionService.Modules
 
         private IRegionManager regionManager;
         private int messagesWithDelay;
-        private int startToShowing;
+        private int messagesShowing;
         private bool isAnyMessageShown;
 
         protected string ApiAddress;
@@ -49,13 +49,13 @@ namespace PromotionService.Modules
         public virtual async Task StartAsync()
         {
             regionManager = ContainerLocator.Container.Resolve<IRegionManager>();
-            var get = new PromotionRequest<CompositeMessageResponse>();
+            var messagesRequest = new PromotionRequest<CompositeMessageResponse>();
             //add 'all' header if this launch is run by first time
             if (ApplicationInfo.IsApplicaitionFirstRun)
             {
-                get.Headers["X-Result-Type"] = "all";
+                messagesRequest.Headers["X-Result-Type"] = "all";
             }
-            var messagesResponse = await get.GetResponseWithLinkCheckerAsync(ApiAddress, CacheKey, new MessageCacher()).ConfigureAwait(false);
+            var messagesResponse = await messagesRequest.GetResponseWithLinkCheckerAsync(ApiAddress, CacheKey, new MessageCacher()).ConfigureAwait(false);
             if (messagesResponse?.Result != null)
             {
                 if (!messagesResponse.HasError && messagesResponse.ResultAccessMode == DataAccessMode.Network)
@@ -173,13 +173,13 @@ namespace PromotionService.Modules
                     Name = moduleButton.Title,
                     Action = () =>
                     {
-                        Interlocked.Decrement(ref startToShowing);
+                        Interlocked.Decrement(ref messagesShowing);
                         ChooseAction(message, moduleButton.Type)?.Invoke();
                     }
                 };
                 buttons.Add(item);
             }
-            Interlocked.Increment(ref startToShowing);
+            Interlocked.Increment(ref messagesShowing);
             isAnyMessageShown = true;
             await SynchronizationContextProvider.PostAsync(async () =>
             {
@@ -367,7 +367,7 @@ namespace PromotionService.Modules
 
         private void TryToFinish()
         {
-            if (messagesWithDelay <= 0 && !navigationHandlers.Any() && startToShowing <= 0)
+            if (messagesWithDelay <= 0 && !navigationHandlers.Any() && messagesShowing <= 0)
             {
                 Finish();
             }

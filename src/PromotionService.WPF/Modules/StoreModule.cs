@@ -70,12 +70,12 @@ namespace PromotionService.Modules
 			if (activeProducts != null && activeProducts.Any())
 			{
 				var receipts = new List<string>();
-				using (var semaphorSlim = new SemaphoreSlim(4))
+				using (var semaphore = new SemaphoreSlim(4))
 				{
 					var tasks = new List<Task>();
 					foreach (var activeProduct in activeProducts)
 					{
-						await semaphorSlim.WaitAsync().ConfigureAwait(false);
+						await semaphore.WaitAsync().ConfigureAwait(false);
 						Task task = Task.Run(async () =>
 						{
 							try
@@ -92,7 +92,7 @@ namespace PromotionService.Modules
 							}
 							finally
 							{
-								semaphorSlim.Release();
+								semaphore.Release();
 							}
 						});
 						tasks.Add(task);

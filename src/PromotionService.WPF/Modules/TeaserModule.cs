@@ -37,7 +37,7 @@ namespace PromotionService.Modules
         private readonly List<TeaserResponse> eventTeasers = new List<TeaserResponse>();
         private IRegionManager regionManager;
         private int teasersWithDelay;
-        private int startToShowing;
+        private int teasersShowing;
         private bool isAnyTeaserShown;
 
         public TeaserModule()
@@ -120,7 +120,7 @@ namespace PromotionService.Modules
                 return;
             }
 
-            if (await CheckAvailablityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
+            if (await CheckAvailabilityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
             {
                 if (teaserState.IsNeedShowLater)
                 {
@@ -224,7 +224,7 @@ namespace PromotionService.Modules
             }
         }
 
-        private async Task<bool> CheckAvailablityAsync(ShowSettings showSettings)
+        private async Task<bool> CheckAvailabilityAsync(ShowSettings showSettings)
         {
             var result = true;
             if (!string.IsNullOrEmpty(showSettings.PurchaseShowBlocker?.Argument))
@@ -274,20 +274,20 @@ namespace PromotionService.Modules
             {
                 Action<string> tapAction = parameter =>
                                                {
-                                                   Interlocked.Decrement(ref startToShowing);
+                                                   Interlocked.Decrement(ref teasersShowing);
                                                    DetermineTapAction(teaserResponse, parameter)?.Invoke();
                                                };
                 Action closeAction = () =>
                                          {
-                                             Interlocked.Decrement(ref startToShowing);
+                                             Interlocked.Decrement(ref teasersShowing);
                                              DetermineCloseAction(teaserResponse)?.Invoke();
                                          };
                 Action rateAction = () =>
                                         {
-                                            Interlocked.Decrement(ref startToShowing);
+                                            Interlocked.Decrement(ref teasersShowing);
                                             DetermineRateAction(teaserResponse)?.Invoke();
                                         };
-                Interlocked.Increment(ref startToShowing);
+                Interlocked.Increment(ref teasersShowing);
                 isAnyTeaserShown = true;
                 await SynchronizationContextProvider.PostAsync(async () => await TeaserService.ShowTeaserAsync(teaserResponse, tapAction, closeAction, rateAction).ConfigureAwait(false)).ConfigureAwait(false);
             }
@@ -312,7 +312,7 @@ namespace PromotionService.Modules
                                                                                              timer.Stop();
                                                                                              timer.Tick -= tickHandler;
                                                                                              Interlocked.Decrement(ref teasersWithDelay);
-                                                                                             if (await CheckAvailablityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
+                                                                                             if (await CheckAvailabilityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
                                                                                              {
                                                                                                  await ShowInstantTeaserWithXamlCheck(teaser).ConfigureAwait(false);
                                                                                              }
@@ -338,7 +338,7 @@ namespace PromotionService.Modules
                                                                                       var navigationEntry = e.NavigationContext.NavigationService.Journal.CurrentEntry;
                                                                                       if (navigationEntry?.Uri != null && navigationEntry.Uri.ToString() == pageName)
                                                                                       {
-                                                                                          if (await CheckAvailablityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
+                                                                                          if (await CheckAvailabilityAsync(teaser.Teaser.ShowSettings).ConfigureAwait(false))
                                                                                           {
                                                                                               await ShowInstantTeaserAsync(teaser).ConfigureAwait(false);
                                                                                           }
@@ -623,7 +623,7 @@ namespace PromotionService.Modules
 
         private void TryToFinish()
         {
-            if (teasersWithDelay <= 0 && !navigationHandlers.Any() && startToShowing <= 0)
+            if (teasersWithDelay <= 0 && !navigationHandlers.Any() && teasersShowing <= 0)
             {
                 Finish();
             }

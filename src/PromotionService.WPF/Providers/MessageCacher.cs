@@ -63,10 +63,10 @@ namespace PromotionService.Providers
                 .ToList();
             var deletedMessages =
                 response.Result.DeletedMessages.Concat(uncachedMessages).ToList();
-            var ready = response.Result.ActiveMessages.Where(message => message.CacheSettings.IsNeedCache).ToList();
+            var messagesToCache = response.Result.ActiveMessages.Where(message => message.CacheSettings.IsNeedCache).ToList();
 
             var isChanged = existingCache.RemoveAll(item => deletedMessages.Any(message => message.Id == item.Id)) > 0;
-            foreach (var messageResponse in ready)
+            foreach (var messageResponse in messagesToCache)
             {
                 var isCurrentMessageExistInCache = false;
                 for (var index = 0; index < existingCache.Count; index++)

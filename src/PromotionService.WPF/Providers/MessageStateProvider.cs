@@ -60,23 +60,23 @@ namespace PromotionService.Providers
 
         private static string MakeFilePath(MessageResponse message)
         {
-            var folder = string.Empty;
+            var pathFormat = string.Empty;
             switch (message.Type)
             {
                 case MessageType.Rate:
-                    folder = Constants.RatePathFormat;
+                    pathFormat = Constants.RatePathFormat;
                     break;
                 case MessageType.Update:
-                    folder = Constants.UpdatePathFormat;
+                    pathFormat = Constants.UpdatePathFormat;
                     break;
                 case MessageType.System:
-                    folder = Constants.SystemPathFormat;
+                    pathFormat = Constants.SystemPathFormat;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Type");
             }
 
-            return string.Format(folder, message.Id);
+            return string.Format(pathFormat, message.Id);
         }
 
         #endregion        

@@ -84,10 +84,10 @@ namespace PromotionService.Providers
                         {
                             try
                             {
-                                var moc = new JsonSerializer();
-                                moc.KnownTypes.Add(typeof(InstalledApplication));
+                                var serializer = new JsonSerializer();
+                                serializer.KnownTypes.Add(typeof(InstalledApplication));
 
-                                this.publisherInformation = moc.Deserialize<PublisherInformation>(fileStream);
+                                this.publisherInformation = serializer.Deserialize<PublisherInformation>(fileStream);
                             }
                             catch (Exception)
                             {

@@ -27,7 +27,7 @@ namespace PromotionService.Providers
             if (targetAppVersion == null)
             {
                 string uwpVersion = null;
-                string uniersalVersion = null;
+                string universalVersion = null;
                 try
                 {
                     var file = await Package.Current.InstalledLocation.GetFileAsync(AppManifestFileName);
@@ -50,7 +50,7 @@ namespace PromotionService.Providers
                             }
                             else if (dependencyItem.FirstAttribute.Value == UniversalDeviceFamilyName)
                             {
-                                uniersalVersion = dependencyItem.LastAttribute.Value;
+                                universalVersion = dependencyItem.LastAttribute.Value;
                             }
                         }
                     }
@@ -59,9 +59,9 @@ namespace PromotionService.Providers
                 {
                 }
 
-                targetAppVersion = string.IsNullOrEmpty(uwpVersion) ? uniersalVersion : uwpVersion;
+                targetAppVersion = string.IsNullOrEmpty(uwpVersion) ? universalVersion : uwpVersion;
                 uwpVersion = null;
-                uniersalVersion = null;
+                universalVersion = null;
             }
             return targetAppVersion;
         }

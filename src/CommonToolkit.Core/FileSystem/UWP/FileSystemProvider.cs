@@ -20,7 +20,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
         /// <summary>
 		/// Synchronization object that guards creation of file lock objects.
 		/// </summary>
-		private static readonly object FileLocksStorageSyncronizer = new object();
+		private static readonly object FileLocksStorageSynchronizer = new object();
 
 		#region Public Methods
 		/// <summary>
@@ -549,7 +549,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
 
             if (!allFilesLocks.TryGetValue(filePath, out result))
             {
-                lock (FileLocksStorageSyncronizer)
+                lock (FileLocksStorageSynchronizer)
                 {
                     //Maybe during Thread1 wait in lock Thread2 create this lock, so make retry with key get
                     if (!allFilesLocks.TryGetValue(filePath, out result))
@@ -580,8 +580,8 @@ namespace CommonToolkit.Core.FileSystem.UWP
             StorageFolder curFolder = null;
 
             // Root folder of the path's storage
-            var profile = RootStorage.GetStorage(path.StorageType);
-            curFolder = profile.RootFolder;
+            var rootStorage = RootStorage.GetStorage(path.StorageType);
+            curFolder = rootStorage.RootFolder;
 
             foreach (var part in path.FolderTree)
             {
