@@ -27,14 +27,14 @@ namespace PromotionService.DataAccess
         /// <summary>
         /// Initialize headers async.
         /// </summary>
-        private System.Threading.Tasks.Task initializeHeadersTask;
+        private Task initializeHeadersTask;
         public PromotionRequest()
             : base()
         {
             this.initializeHeadersTask = this.InitializeHeadersAsync();
         }
 
-        private async System.Threading.Tasks.Task InitializeHeadersAsync()
+        private async Task InitializeHeadersAsync()
         {
             IApplicationInfo appInfo = CommonFactory.GetInstance<IApplicationInfo>();
             if (appInfo.PlatformType == PlatformType.UWP)
@@ -86,8 +86,7 @@ namespace PromotionService.DataAccess
         private void SetPackageFamilyNameHeader_WPF()
         {
             object[] attributes = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(GuidAttribute), true);
-            Attribute guidAttribute = attributes?.FirstOrDefault() as Attribute;
-            string value = (guidAttribute as GuidAttribute)?.Value;
+            string value = (attributes?.FirstOrDefault() as GuidAttribute)?.Value;
             if (!string.IsNullOrEmpty(value))
             {
                 Headers.Add("X-Package-Family-Name", value);
@@ -245,22 +244,22 @@ namespace PromotionService.DataAccess
         private string GetSystemVersion_UWP()
         {
             string version = String.Empty;
-            string temp = String.Empty;
+            string deviceFamilyVersion = String.Empty;
             try
             {
-                temp = AnalyticsInfo.VersionInfo.DeviceFamilyVersion;
+                deviceFamilyVersion = AnalyticsInfo.VersionInfo.DeviceFamilyVersion;
             }
             catch (Exception)
             {
             }
-            ulong v = 0;
-            if (!String.IsNullOrEmpty(temp) && ulong.TryParse(temp, out v))
+            ulong versionNumber = 0;
+            if (!String.IsNullOrEmpty(deviceFamilyVersion) && ulong.TryParse(deviceFamilyVersion, out versionNumber))
             {
-                ulong v1 = (v & 0xFFFF000000000000L) >> 48;
-                ulong v2 = (v & 0x0000FFFF00000000L) >> 32;
-                ulong v3 = (v & 0x00000000FFFF0000L) >> 16;
-                ulong v4 = v & 0x000000000000FFFFL;
-                version = String.Format("{0}.{1}.{2}.{3}", v1, v2, v3, v4);
+                ulong major = (versionNumber & 0xFFFF000000000000L) >> 48;
+                ulong minor = (versionNumber & 0x0000FFFF00000000L) >> 32;
+                ulong build = (versionNumber & 0x00000000FFFF0000L) >> 16;
+                ulong revision = versionNumber & 0x000000000000FFFFL;
+                version = String.Format("{0}.{1}.{2}.{3}", major, minor, build, revision);
             }
 
             return version;
@@ -280,7 +279,7 @@ namespace PromotionService.DataAccess
                 culture = Windows.System.UserProfile.GlobalizationPreferences.Languages.FirstOrDefault();
             }
 
-            return culture ?? System.Globalization.CultureInfo.CurrentUICulture.Name;
+            return culture ?? CultureInfo.CurrentUICulture.Name;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace PromotionService.DataAccess
 {
     internal class TeaserQueueItem
     {
-        public TeaserQueueItem(TeaserResponse teaserResponse, System.Action tapAction, System.Action closeAction, System.Action rateAction)
+        public TeaserQueueItem(TeaserResponse teaserResponse, Action tapAction, Action closeAction, Action rateAction)
         {
             this.Teaser = teaserResponse;
             this.TapAction = tapAction;
@@ -17,11 +17,11 @@ namespace PromotionService.DataAccess
 
         public TeaserResponse Teaser { get; set; }
 
-        public System.Action TapAction { get; set; }
+        public Action TapAction { get; set; }
 
-        public System.Action CloseAction { get; set; }
+        public Action CloseAction { get; set; }
 
-        public System.Action RateAction { get; set; }
+        public Action RateAction { get; set; }
 
         public TaskCompletionSource<bool> DisplayingTask { get; private set; }
     }

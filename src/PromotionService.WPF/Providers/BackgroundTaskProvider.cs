@@ -28,7 +28,7 @@ namespace PromotionService.Providers
 
         #endregion
 
-        #region Constructors
+        #region Methods
 
         /// <summary>
         ///     Unregisters all previously registered tasks.
@@ -50,7 +50,7 @@ namespace PromotionService.Providers
         /// </summary>
         public async Task RegisterPushUpdateBackgroundTaskAsync()
         {
-            var access = await BackgroundExecutionManager.RequestAccessAsync();
+            await BackgroundExecutionManager.RequestAccessAsync();
 
             var taskEntryPoint = string.Format(BackgroundTasksNamespacePattern, PushUpdateBackgroundTaskName);
             var internetCondition = new SystemCondition(SystemConditionType.InternetAvailable);
@@ -84,7 +84,6 @@ namespace PromotionService.Providers
             IBackgroundTrigger trigger,
             IBackgroundCondition condition)
         {
-            var taskId = Guid.Empty;
             var builder = new BackgroundTaskBuilder { Name = taskName, TaskEntryPoint = entryPoint };
 
             builder.SetTrigger(trigger);

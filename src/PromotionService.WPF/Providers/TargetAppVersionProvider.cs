@@ -38,9 +38,8 @@ namespace PromotionService.Providers
 
                     var deviceFamilyVersion = AnalyticsInfo.VersionInfo.DeviceFamily;
 
-                    foreach (var child in dependenciesNode.Elements())
+                    foreach (var dependencyItem in dependenciesNode.Elements())
                     {
-                        var dependencyItem = (XElement)child;
                         if (dependencyItem.Name?.LocalName == TargetDeviceFamilyNodeName)
                         {
                             if (dependencyItem.FirstAttribute.Value == deviceFamilyVersion)
@@ -60,8 +59,6 @@ namespace PromotionService.Providers
                 }
 
                 targetAppVersion = string.IsNullOrEmpty(uwpVersion) ? universalVersion : uwpVersion;
-                uwpVersion = null;
-                universalVersion = null;
             }
             return targetAppVersion;
         }

@@ -137,12 +137,12 @@ namespace PromotionService.Providers
 
         private async Task<Stream> GetUserInformationFileWpfAsync(bool openForWrite)
         {
-            System.IO.Stream fileStream;
+            Stream fileStream;
             try
             {
-                var folderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), SubfolderName);
+                var folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), SubfolderName);
                 Directory.CreateDirectory(folderPath);
-                var filePath = System.IO.Path.Combine(folderPath, UserInfoFileName);
+                var filePath = Path.Combine(folderPath, UserInfoFileName);
                 var fileAccess = openForWrite ? FileAccess.Write : FileAccess.Read;
                 fileStream = File.Open(filePath, FileMode.OpenOrCreate, fileAccess, FileShare.Read);
             }
@@ -194,9 +194,8 @@ namespace PromotionService.Providers
         {
             var result = false;
             var value = ApplicationData.Current.LocalSettings.Values[DeviceIdSettingsKey];
-            if (value is Guid)
+            if (value is Guid deviceId)
             {
-                var deviceId = (Guid)value;
                 userInformation = new UserInformation
                 {
                     DeviceId = deviceId,

@@ -591,7 +591,7 @@ namespace CommonToolkit.Core.FileSystem.UWP
                 {
                     using (await GetLocker(partLock).LockAsync())
                     {
-                        int operationResult = 0;
+                        var isFolderMissing = false;
 
                         try
                         {
@@ -599,10 +599,10 @@ namespace CommonToolkit.Core.FileSystem.UWP
                         }
                         catch (FileNotFoundException)
                         {
-                            operationResult = 1;
+                            isFolderMissing = true;
                         }
 
-                        if (operationResult == 1)
+                        if (isFolderMissing)
                         {
                             // Create the missing folder if requested
                             if (isNeedCreateFolderIfNotExist)
