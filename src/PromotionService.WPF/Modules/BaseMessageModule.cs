@@ -68,9 +68,9 @@ namespace PromotionService.Modules
                     };
                     await request.ExecuteWithLinkCheckerAsync(Constants.LinkRegisterUserCache).ConfigureAwait(false);
                 }
-                var t1 = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.DeletedMessages);
-                var t2 = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.ActiveMessages.Where(msg => msg.Condition == Condition.Deactivated));
-                await Task.WhenAll(t1, t2).ConfigureAwait(false);
+                var deletedMessagesTask = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.DeletedMessages);
+                var deactivatedMessagesTask = MessageStateProvider.DeleteMessageStatesAsync(messagesResponse.Result.ActiveMessages.Where(msg => msg.Condition == Condition.Deactivated));
+                await Task.WhenAll(deletedMessagesTask, deactivatedMessagesTask).ConfigureAwait(false);
                 if (messagesResponse.Result.ActiveMessages.Any())
                 {
                     var startTasks = new List<Task>();

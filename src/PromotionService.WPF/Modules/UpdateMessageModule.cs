@@ -1,3 +1,4 @@
+using CommonToolkit.Core.DependencyInjection.Factory;
 using PromotionService.Interfaces;
 using PromotionService.Models;
 
@@ -16,9 +17,9 @@ namespace PromotionService.Modules
 
 		public async void RedirectToStore()
 		{
-			if (CommonToolkit.Core.DependencyInjection.Factory.CommonFactory.IsBindingExist(typeof(IUpdateProvider)))
+			if (CommonFactory.IsBindingExist(typeof(IUpdateProvider)))
 			{
-				var updateProvider = CommonToolkit.Core.DependencyInjection.Factory.CommonFactory.GetInstance<IUpdateProvider>();
+				var updateProvider = CommonFactory.GetInstance<IUpdateProvider>();
 				await updateProvider.UpdateAsync().ConfigureAwait(false);
 			}
 		}
