@@ -23,6 +23,7 @@ using PromotionService.Models;
 using PromotionService.Modules;
 using Windows.Storage;
 using Xunit;
+using Xunit.Runner.InProc.SystemConsole;
 using Xunit.Sdk;
 using Xunit.v3;
 
@@ -183,6 +184,24 @@ namespace PromotionService.Tests
             var fullPath = Path.Combine(LocalFolder, path);
             return File.Exists(fullPath) ? File.ReadAllText(fullPath) : null;
         }
+    }
+
+    /// <summary>
+    /// Runs the tests, then leaves the process with their result at once: on a normal exit Mono aborts its timer thread,
+    /// which can die of that while it sorts its timers and so fail a run whose tests passed.
+    /// </summary>
+    internal static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var result = ConsoleRunner.Run(args).GetAwaiter().GetResult();
+            Console.Out.Flush();
+            _exit(result);
+            return result;
+        }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
     }
 
     /// <summary>
